@@ -42,7 +42,7 @@ namespace Viltrumites
                 sender = Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita);
             }
 
-            ViltrumiteUltimatumQuestUtility.ShowUltimatumLetter(quest, Find.AnyPlayerHomeMap, sender);
+            ViltrumiteUltimatumQuestUtility.ShowUltimatumLetter(quest, Find.AnyPlayerHomeMap, sender, QuestNode_Root_ViltrumiteUltimatum.SilverDemand);
         }
     }
 }

@@ -1,8 +1,7 @@
 /*
  * Re-runs the ability refresh for a pawn at four points: after generation, on spawning, on every
  * rare tick, and after its genes change. The refresh is therefore called repeatedly for the same
- * pawn and for pawns of any race. The gene hook has no HarmonyPatch attribute and names its target
- * through TargetMethod.
+ * pawn and for pawns of any race. The gene hook names its target through TargetMethod.
  */
 using System;
 using System.Reflection;
@@ -39,6 +38,7 @@ namespace Viltrumites
         }
     }
 
+    [HarmonyPatch]
     public static class ViltrumiteAbilityNotifyGenesChangedPatch
     {
         public static MethodBase TargetMethod()

@@ -2,10 +2,11 @@
  * Runs a tribute demand from the ImperioViltrumita faction as a quest. The root node builds the
  * quest with a 600000-tick delay part and files a choice letter. The letter offers to pay 1000
  * silver from its map, refuse, bluff at even odds, or postpone. Refusing, a failed bluff, or a
- * Quest.End prefix for quests that end unhandled, never accepted and without Success all call
- * BeginWarningRaid, which spawns one hostile pawn and records it in a tracker part. A QuestTick
- * postfix then ends the quest when that pawn dies, is securely imprisoned or leaves its map. A
- * static set of handled quest ids keeps one quest from raising two raids.
+ * Quest.End prefix for quests that end unhandled and without Success, as when the delay runs out
+ * with no answer, all call BeginWarningRaid, which spawns one hostile pawn and records it in a
+ * tracker part. A QuestTick postfix then ends the quest when that pawn dies, is securely
+ * imprisoned or leaves its map. A static set of handled quest ids keeps one quest from raising
+ * two raids.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -333,7 +334,7 @@ namespace Viltrumites
         /// <summary>
         /// The tribute asked, also the amount the Pay option checks and removes.
         /// </summary>
-        private const int SilverDemand = 1000;
+        public const int SilverDemand = 1000;
         /// <summary>
         /// 600000 ticks, 10 days at 60000 per day, used as the delay part's length.
         /// </summary>
@@ -376,7 +377,11 @@ namespace Viltrumites
             delay.expiryInfoPartTip = "ViltrumiteUltimatum.ExpiryInfoTip".Translate();
             delay.inspectString = "ViltrumiteUltimatum.InspectString".Translate();
             delay.isBad = true;
+            string expiredSignal = QuestGen.GenerateNewSignal("UltimatumExpired");
+            delay.outSignalsCompleted.Add(expiredSignal);
             quest.AddPart(delay);
+            // With no answer by then, the quest fails and the End prefix sends the no-response raid.
+            quest.AddPart(new QuestPart_QuestEnd { inSignal = expiredSignal, outcome = QuestEndOutcome.Fail });
 
             ViltrumiteUltimatumQuestUtility.ShowUltimatumLetter(quest, map, viltrumites, SilverDemand, false, true);
         }
@@ -544,8 +549,8 @@ namespace Viltrumites
     public static class UltimatumQuestEndPatch
     {
         /// <summary>
-        /// Runs before every Quest.End. The raid is skipped when the quest is handled, has ever
-        /// been accepted, or ends with Success. The id is marked before BeginWarningRaid, so a
+        /// Runs before every Quest.End. The raid is skipped when the quest is handled or ends
+        /// with Success. The id is marked before BeginWarningRaid, so a
         /// nested End from its failure path returns here at once.
         /// </summary>
         public static void Prefix(Quest __instance, QuestEndOutcome outcome)
@@ -555,7 +560,7 @@ namespace Viltrumites
                 return;
             }
 
-            if (ViltrumiteUltimatumQuestUtility.IsHandled(__instance) || __instance.EverAccepted || outcome == QuestEndOutcome.Success)
+            if (ViltrumiteUltimatumQuestUtility.IsHandled(__instance) || outcome == QuestEndOutcome.Success)
             {
                 return;
             }

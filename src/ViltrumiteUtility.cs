@@ -101,7 +101,7 @@ namespace Viltrumites
         /// the first found, or null. It expects pawn.health and its hediff set to exist;
         /// RefreshViltrumiteAbilities checks this before its steps call here.
         /// </summary>
-        public static Hediff GetHediffDisrupted(Pawn pawn)
+        public static Hediff GetHediffDisrupted(this Pawn pawn)
         {
             Hediff target = pawn.health.hediffSet.GetFirstHediffOfDef(Definitions.V_InnerEarDisruptedLegendary);
             if (target != null)
@@ -124,7 +124,7 @@ namespace Viltrumites
             return pawn.health.hediffSet.GetFirstHediffOfDef(Definitions.V_InnerEarDisrupted);
         }
 
-        public static Hediff GetHediffEquilibrium(Pawn pawn)
+        public static Hediff GetHediffEquilibrium(this Pawn pawn)
         {
             return pawn.health.hediffSet.GetFirstHediffOfDef(Definitions.V_InnerEarEquilibrium);
         }

@@ -8,6 +8,7 @@ using RimWorld.Planet;
 using RimWorld.QuestGen;
 using UnityEngine;
 using Verse.AI.Group;
+using Verse.Sound;
 
 namespace Verse
 {
@@ -608,6 +609,13 @@ namespace Verse
     {
         /// <summary>There is no mouse here, so no cell lies under it.</summary>
         public static IntVec3 MouseCell() => IntVec3.Invalid;
+    }
+
+    /// <summary>There is no camera here, so a jump only notes its target.</summary>
+    public static class CameraJumper
+    {
+        public static TargetInfo LastTarget;
+        public static void TryJumpAndSelect(TargetInfo target) => LastTarget = target;
     }
 }
 

@@ -133,12 +133,6 @@ namespace RimWorld.Planet
         public static bool IsWorldPawn(this Pawn p) => Find.WorldPawns.Contains(p);
     }
 
-    public class WorldObjectDef : Def
-    {
-        public Type worldObjectClass = typeof(WorldObject);
-        public MapGeneratorDef mapGenerator;
-    }
-
     public class WorldObject : IExposable, ILoadReferenceable
     {
         private static int nextID;
@@ -486,6 +480,12 @@ namespace RimWorld.Planet
 namespace RimWorld
 {
     using RimWorld.Planet;
+
+    public class WorldObjectDef : Def
+    {
+        public Type worldObjectClass = typeof(WorldObject);
+        public MapGeneratorDef mapGenerator;
+    }
 
     public interface IActiveTransporter
     {
