@@ -300,6 +300,7 @@ namespace Verse
             Notify_GenesChanged(gene.def);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void Notify_GenesChanged(GeneDef addedOrRemovedGene) { }
 
         public void GeneTrackerTick()

@@ -1,0 +1,152 @@
+// The start: does the game's part (loads defs, creates the mod, makes a world with a home map) and
+// then, by typed commands, plays the player and the clock. Each command prints what the mod made.
+using System;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using LudeonTK;
+using RimWorld;
+using RimWorld.Planet;
+using UnityEngine;
+using Verse;
+
+public static class Host
+{
+    public static Viltrumites.Mod Mod;
+    public static int DefsBound;
+
+    /// <summary>Finds the mod's folder: the first parent of the program that holds About/About.xml.</summary>
+    public static string ModRoot()
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "About", "About.xml"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        return dir;
+    }
+
+    /// <summary>What the game does at start: load defs and language, create the mod, run deferred work, bind DefOfs.</summary>
+    public static void Start()
+    {
+        if (Mod != null) return;
+        _ = typeof(Viltrumites.Mod).Assembly;
+        GenFilePaths.ConfigFolderPath = Path.Combine(Path.GetTempPath(), "ViltrumitesStart", Guid.NewGuid().ToString("N"));
+        DirectXmlLoader.LoadDefsFromFolder(Path.Combine(AppContext.BaseDirectory, "GameDefs"));
+        ModContentPack content = new ModContentPack(ModRoot());
+        LoadedModManager.RunningModsListForReading.Add(content);
+        content.LoadDefsAndLanguage();
+        Mod = new Viltrumites.Mod(content);
+        LongEventHandler.ExecuteToExecuteWhenFinished();
+        DefsBound = DefOfHelper.RebindAllDefOfs();
+    }
+
+    /// <summary>A new game: a world, the player's colony with a home map, and the Viltrumite faction.</summary>
+    public static Map NewGame()
+    {
+        Start();
+        new Game().World = new World(10, 10, 4, 4);
+        Find.FactionManager.Add(new Faction(FactionDefOf.PlayerColony, "Colony"));
+        FactionGenerator.NewGeneratedFaction(Find.WorldGrid.Surface, new FactionGeneratorParms(Viltrumites.Definitions.ImperioViltrumita));
+        Settlement home = (Settlement)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Settlement);
+        home.Tile = new PlanetTile(0);
+        home.SetFaction(Faction.OfPlayer);
+        Find.WorldObjects.Add(home);
+        return MapGenerator.GenerateMap(MapGenerator.DefaultMapSize, home, null);
+    }
+
+    public static Pawn Spawn(string kind, Map map, Faction faction = null)
+    {
+        Pawn pawn = PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed(kind), faction ?? Faction.OfPlayer);
+        return (Pawn)GenSpawn.Spawn(pawn, map.Center, map);
+    }
+
+    public static string Hediffs(Pawn pawn) => string.Join(", ", pawn.health.hediffSet.hediffs.Select(h => h.def.defName));
+}
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        Host.Start();
+        Console.WriteLine($"settings: {Settings()}");
+        Console.WriteLine($"harmony patches: {Harmony.GetAllPatchedMethods().Count()} methods; defs bound: {Host.DefsBound}");
+        var commands = args.Length > 0 ? args : Console.In.ReadToEnd().Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+        foreach (string command in commands)
+        {
+            Console.WriteLine("> " + command);
+            Map map = Host.NewGame();
+            switch (command)
+            {
+                case "settings": DoSettings(); break;
+                case "genes": DoGenes(map); break;
+                case "fly": DoFly(map); break;
+                case "ultimatum": DoUltimatum(map); break;
+                case "debug": DoDebug(map); break;
+                default: Console.WriteLine("unknown command"); break;
+            }
+        }
+    }
+
+    private static string Settings() => string.Join(", ", typeof(Viltrumites.ViltrumitesSettings).GetFields()
+        .Where(f => !f.IsStatic).Select(f => f.Name + "=" + f.GetValue(Viltrumites.Mod.Settings)));
+
+    private static void DoSettings()
+    {
+        Widgets.Drawn.Clear();
+        Widgets.Clicks.Add("Allow cross layer flight label");
+        Widgets.SliderInput[0] = 85f;
+        Host.Mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
+        Console.WriteLine(string.Join("\n", Widgets.Drawn));
+        Viltrumites.Mod.Settings.Write();
+        Console.WriteLine("saved: " + File.ReadAllText(Host.Mod.SettingsFilePath(typeof(Viltrumites.ViltrumitesSettings))));
+    }
+
+    private static void DoGenes(Map map)
+    {
+        Pawn pawn = Host.Spawn("WeakViltrumitePawn", map);
+        Console.WriteLine("weak viltrumite: " + Host.Hediffs(pawn));
+        pawn.genes.AddGene(Viltrumites.Definitions.EliteViltrumiteEquilibrium, true);
+        Gene flight = pawn.genes.AddGene(Viltrumites.Definitions.EliteViltrumiteFlight, true);
+        Console.WriteLine("with elite equilibrium and flight genes: " + Host.Hediffs(pawn));
+        pawn.genes.RemoveGene(flight);
+        Console.WriteLine("elite flight gene removed: " + Host.Hediffs(pawn));
+    }
+
+    private static void DoFly(Map map)
+    {
+        foreach (PlanetTile tile in new[] { new PlanetTile(5), new PlanetTile(2, 1) })
+        {
+            Pawn pawn = Host.Spawn("EliteViltrumitePawn", map);
+            Ability ability = pawn.abilities.GetAbility(Viltrumites.Definitions.V_FlightWorld);
+            bool cast = ability.Activate(new GlobalTargetInfo(tile));
+            Console.WriteLine($"fly to {tile}: cast={cast} {string.Join("; ", Messages.Shown)}");
+            Find.TickManager.DoTicks(2000);
+            Console.WriteLine($"  {pawn.LabelShort} now at {(pawn.Spawned ? pawn.Map.Tile.ToString() : "nowhere")}; {string.Join("; ", Messages.Shown)}");
+            Messages.Shown.Clear();
+        }
+    }
+
+    private static void DoUltimatum(Map map)
+    {
+        Viltrumites.ViltrumiteUltimatumQuestUtility.GenerateFromDebug();
+        Quest quest = Find.QuestManager.QuestsListForReading.Last();
+        Console.WriteLine($"quest: {quest.name}; letters: {string.Join(", ", Find.LetterStack.LettersListForReading.Select(l => l.Label.RawText))}");
+        var journal = new MainTabWindow_Quests();
+        journal.Select(quest);
+        Widgets.Clicks.Add("View letter");
+        journal.DoWindowContents(new Rect(0f, 0f, 400f, 600f));
+        var dialog = Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Last();
+        Console.WriteLine($"journal opened letter: {dialog.curNode.text} [{string.Join(" | ", dialog.curNode.options.Select(o => o.text + (o.disabled ? " (disabled: " + o.disabledReason + ")" : "")))}]");
+        Find.TickManager.DoTicks(600001);
+        Console.WriteLine($"after 10 days: {quest.State}, {quest.description}; map pawns: {string.Join(", ", map.mapPawns.AllPawnsSpawned.Select(p => p.Faction + ":" + p.kindDef.defName))}");
+    }
+
+    private static void DoDebug(Map map)
+    {
+        foreach (var method in typeof(Viltrumites.Mod).Assembly.GetTypes().SelectMany(t => t.GetMethods(AccessTools.all)))
+        {
+            var attr = method.GetCustomAttributes(typeof(DebugActionAttribute), false).Cast<DebugActionAttribute>().FirstOrDefault();
+            if (attr == null) continue;
+            method.Invoke(null, null);
+            Console.WriteLine($"{attr.category}/{attr.name}: pawns {string.Join(", ", map.mapPawns.AllPawnsSpawned.Select(p => p.LabelShort))}; quests {Find.QuestManager.QuestsListForReading.Count}; messages {string.Join("; ", Messages.Shown)}");
+        }
+    }
+}
