@@ -80,6 +80,11 @@ public static class Program
                 case "fly": DoFly(map); break;
                 case "ultimatum": DoUltimatum(map); break;
                 case "debug": DoDebug(map); break;
+                case "pawn": DoPawn(map); break;
+                case "emp": DoEmp(map); break;
+                case "regen": DoRegen(map); break;
+                case "empire": DoEmpire(); break;
+                case "log": DoLog(); break;
                 default: Console.WriteLine("unknown command"); break;
             }
         }
@@ -148,5 +153,63 @@ public static class Program
             method.Invoke(null, null);
             Console.WriteLine($"{attr.category}/{attr.name}: pawns {string.Join(", ", map.mapPawns.AllPawnsSpawned.Select(p => p.LabelShort))}; quests {Find.QuestManager.QuestsListForReading.Count}; messages {string.Join("; ", Messages.Shown)}");
         }
+    }
+
+    private static void DoPawn(Map map)
+    {
+        Viltrumites.Mod.Settings.EliteStrengthPercent = 150;
+        Viltrumites.Mod.Settings.ConquestStrengthPercent = 200;
+        foreach (string kind in new[] { "ViltrumiteEmpire_Elite", "ConquestPawn", "LegendaryViltrumitePawn" })
+        {
+            Pawn pawn = Host.Spawn(kind, map, Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita));
+            Console.WriteLine($"{kind}: {pawn.Name.ToStringFull} of {pawn.Faction}, xenotype {pawn.genes.Xenotype?.defName}");
+            Console.WriteLine("  genes: " + string.Join(", ", pawn.genes.GenesListForReading.Select(g => g.def.defName)));
+            Console.WriteLine("  hediffs: " + Host.Hediffs(pawn));
+            Console.WriteLine($"  backstories: {pawn.story.Childhood?.defName}, {pawn.story.Adulthood?.defName}");
+            Console.WriteLine("  stats: " + string.Join(", ", typeof(StatDefOf).GetFields().Select(f => f.Name + "=" + pawn.GetStatValue((StatDef)f.GetValue(null)))));
+            Console.WriteLine("  gear: " + string.Join(", ", pawn.apparel.WornApparel.Concat<Thing>(pawn.equipment.AllEquipmentListForReading).Select(t => t.def.defName)));
+        }
+    }
+
+    private static void DoEmp(Map map)
+    {
+        Pawn pawn = Host.Spawn("EliteViltrumitePawn", map);
+        Console.WriteLine("elite viltrumite: " + Host.Hediffs(pawn));
+        pawn.TakeDamage(new DamageInfo(DamageDefOf.EMP, 10f));
+        Find.TickManager.DoTicks(250);
+        Console.WriteLine("after EMP and a rare tick: " + Host.Hediffs(pawn));
+    }
+
+    private static void DoRegen(Map map)
+    {
+        Viltrumites.Mod.Settings.RegenerateOrgansAndScars = true;
+        Pawn pawn = Host.Spawn("EliteViltrumitePawn", map);
+        var injury = (Hediff_Injury)HediffMaker.MakeHediff(DefDatabase<HediffDef>.GetNamed("Cut"), pawn);
+        injury.permanent = true;
+        pawn.health.AddHediff(injury);
+        foreach (BodyPartRecord part in pawn.RaceProps.body.AllParts.Where(p => p.customLabel == "left eye" || p.customLabel == "left arm"))
+            pawn.health.AddHediff(HediffMaker.MakeHediff(HediffDefOf.MissingBodyPart, pawn, part), part);
+        string Wounds() => string.Join(", ", pawn.health.hediffSet.hediffs.Where(h => h is Hediff_Injury || h.def == HediffDefOf.MissingBodyPart).Select(h => h.def.defName + (h.Part != null ? " " + h.Part.Label : "")));
+        Console.WriteLine("wounded: " + Wounds());
+        for (int hour = 1; hour <= 3; hour++)
+        {
+            Find.TickManager.DoTicks(2500);
+            Console.WriteLine($"after {hour} h: {Wounds()}");
+        }
+    }
+
+    private static void DoEmpire()
+    {
+        Faction empire = Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita);
+        Ideo ideo = empire.ideos.PrimaryIdeo;
+        Console.WriteLine($"faction: {empire.Name}; ideology: {ideo.name} ({ideo.adjective}, {ideo.memberName}), leader {ideo.leaderTitleMale}, worship room {ideo.WorshipRoomLabel}");
+        Console.WriteLine("precepts: " + string.Join(", ", ideo.PreceptsListForReading.Select(p => p.def.defName + (p is Precept_Role ? " \"" + p.Name + "\"" : ""))));
+    }
+
+    private static void DoLog()
+    {
+        Log.ErrorOnce("Thing Human123 is associated with invalid map index 0", 1);
+        Log.ErrorOnce("Thing Human123 is missing its graphic", 2);
+        Console.WriteLine("logged: " + string.Join(" | ", Log.Messages));
     }
 }
