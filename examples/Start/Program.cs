@@ -79,6 +79,7 @@ public static class Program
                 case "genes": DoGenes(map); break;
                 case "fly": DoFly(map); break;
                 case "ultimatum": DoUltimatum(map); break;
+                case "conquest": DoConquest(map); break;
                 case "debug": DoDebug(map); break;
                 case "pawn": DoPawn(map); break;
                 case "emp": DoEmp(map); break;
@@ -131,18 +132,64 @@ public static class Program
 
     private static void DoUltimatum(Map map)
     {
-        Viltrumites.ViltrumiteUltimatumQuestUtility.GenerateFromDebug();
+        foreach (int stack in new[] { 600, 300 }) GenSpawn.Spawn(ThingMaker.MakeThing(ThingDefOf.Silver), map.Center, map).stackCount = stack;
+        Quest quest = null;
+        foreach (int answer in new[] { 0, 1, 2, 3 })
+        {
+            Viltrumites.ViltrumiteUltimatumQuestUtility.GenerateFromDebug();
+            quest = Find.QuestManager.QuestsListForReading.Last();
+            Console.WriteLine($"quest: {quest.name}; letters: {Letters()}");
+            ChoiceLetter letter = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter>().Last();
+            letter.OpenLetter();
+            if (answer == 0)
+            {
+                Console.WriteLine("  with 900 silver: " + Options(Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Last()));
+                GenSpawn.Spawn(ThingMaker.MakeThing(ThingDefOf.Silver), map.Center, map).stackCount = 500;
+                letter.OpenLetter();
+            }
+            Dialog_NodeTree dialog = Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Last();
+            DiaOption option = dialog.curNode.options[answer];
+            option.Activate(dialog);
+            Console.WriteLine($"  answered '{option.text}': {quest.State}, {quest.description}; silver {Viltrumites.ViltrumiteUltimatumQuestUtility.CountSilver(map)}; letters: {Letters()}; pawns: {Pawns(map)}");
+        }
+        PressViewLetter(quest);
+        Find.TickManager.DoTicks(600001);
+        Console.WriteLine($"after 10 days: {quest.State}, {quest.description}; pawns: {Pawns(map)}");
+    }
+
+    private static void DoConquest(Map map)
+    {
+        Faction empire = Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita);
+        Viltrumites.ViltrumiteConquestQuestUtility.GenerateFromDebug();
+        Console.WriteLine($"while not hostile: quests {Find.QuestManager.QuestsListForReading.Count}; {string.Join("; ", Messages.Shown)}");
+        empire.TryAffectGoodwillWith(Faction.OfPlayer, empire.GoodwillToMakeHostile(Faction.OfPlayer));
+        Viltrumites.ViltrumiteConquestQuestUtility.GenerateFromDebug();
         Quest quest = Find.QuestManager.QuestsListForReading.Last();
-        Console.WriteLine($"quest: {quest.name}; letters: {string.Join(", ", Find.LetterStack.LettersListForReading.Select(l => l.Label.RawText))}");
+        Console.WriteLine($"quest: {quest.name}; letters: {Letters()}");
+        PressViewLetter(quest);
+        Find.TickManager.DoTicks(Viltrumites.ViltrumiteConquestQuestUtility.ArrivalTicks + 1);
+        Console.WriteLine($"after 14 days: {quest.description}; letters: {Letters()}; pawns: {Pawns(map)}");
+        map.mapPawns.AllPawnsSpawned.Last().Kill(null);
+        Find.TickManager.DoTicks(1);
+        Console.WriteLine($"conquest killed: {quest.State}, {quest.description}");
+    }
+
+    private static void PressViewLetter(Quest quest)
+    {
         var journal = new MainTabWindow_Quests();
         journal.Select(quest);
         Widgets.Clicks.Add("View letter");
         journal.DoWindowContents(new Rect(0f, 0f, 400f, 600f));
         var dialog = Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Last();
-        Console.WriteLine($"journal opened letter: {dialog.curNode.text} [{string.Join(" | ", dialog.curNode.options.Select(o => o.text + (o.disabled ? " (disabled: " + o.disabledReason + ")" : "")))}]");
-        Find.TickManager.DoTicks(600001);
-        Console.WriteLine($"after 10 days: {quest.State}, {quest.description}; map pawns: {string.Join(", ", map.mapPawns.AllPawnsSpawned.Select(p => p.Faction + ":" + p.kindDef.defName))}");
+        Console.WriteLine($"journal opened letter: {dialog.curNode.text} {Options(dialog)}");
     }
+
+    private static string Options(Dialog_NodeTree dialog) =>
+        "[" + string.Join(" | ", dialog.curNode.options.Select(o => o.text + (o.disabled ? " (disabled: " + o.disabledReason + ")" : ""))) + "]";
+
+    private static string Letters() => string.Join(", ", Find.LetterStack.LettersListForReading.Select(l => l.Label.RawText));
+
+    private static string Pawns(Map map) => string.Join(", ", map.mapPawns.AllPawnsSpawned.Select(p => p.Faction + ":" + p.kindDef.defName));
 
     private static void DoDebug(Map map)
     {
