@@ -86,6 +86,7 @@ public static class Program
                 case "regen": DoRegen(map); break;
                 case "empire": DoEmpire(); break;
                 case "log": DoLog(); break;
+                case "caravan": DoCaravan(); break;
                 default: Console.WriteLine("unknown command"); break;
             }
         }
@@ -258,5 +259,23 @@ public static class Program
         Log.ErrorOnce("Thing Human123 is associated with invalid map index 0", 1);
         Log.ErrorOnce("Thing Human123 is missing its graphic", 2);
         Console.WriteLine("logged: " + string.Join(" | ", Log.Messages));
+    }
+
+    private static void DoCaravan()
+    {
+        PlanetLayer surface = Find.WorldGrid.Surface;
+        for (int z = 0; z < surface.height - 1; z++) surface.impassable[surface.TileAt(2, z).tileId] = true;
+        foreach (string[] kinds in new[] { new[] { "EliteViltrumitePawn", "LegendaryViltrumitePawn" }, new[] { "EliteViltrumitePawn", "Colonist" } })
+        {
+            Caravan caravan = (Caravan)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Caravan);
+            caravan.Tile = surface.TileAt(0, 0);
+            foreach (string kind in kinds) caravan.AddPawn(PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed(kind), Faction.OfPlayer));
+            Find.WorldObjects.Add(caravan);
+            caravan.pather.StartPath(surface.TileAt(4, 0));
+            Console.WriteLine($"caravan of {string.Join(", ", kinds)}: path {string.Join(" ", caravan.pather.curPath.NodesForReading)}, cost {caravan.pather.curPath.TotalCost}; {caravan.TicksPerMoveExplanation}");
+            int ticks = 0;
+            for (; caravan.pather.moving; ticks++) Find.TickManager.DoTicks(1);
+            Console.WriteLine($"  arrived at {caravan.Tile} after {ticks} ticks");
+        }
     }
 }
