@@ -87,6 +87,7 @@ public static class Program
                 case "empire": DoEmpire(); break;
                 case "log": DoLog(); break;
                 case "caravan": DoCaravan(); break;
+                case "world": DoWorld(); break;
                 default: Console.WriteLine("unknown command"); break;
             }
         }
@@ -277,5 +278,23 @@ public static class Program
             for (; caravan.pather.moving; ticks++) Find.TickManager.DoTicks(1);
             Console.WriteLine($"  arrived at {caravan.Tile} after {ticks} ticks");
         }
+    }
+
+    private static void DoWorld()
+    {
+        Faction empire = Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita);
+        foreach (int tile in new[] { 44, 47 })
+        {
+            Settlement settlement = (Settlement)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Settlement);
+            settlement.Tile = new PlanetTile(tile);
+            settlement.SetFaction(empire);
+            Find.WorldObjects.Add(settlement);
+        }
+        Find.TickManager.DoTicks(600);
+        foreach (Settlement settlement in Find.WorldObjects.Settlements.Where(s => s.Faction == empire))
+            Console.WriteLine($"{settlement.Tile}: {settlement.Label} ({settlement.GetType().Name})");
+        var outpost = Find.WorldObjects.AllWorldObjects.OfType<Viltrumites.ViltrumiteOrbitalOutpost>().First();
+        Map map = GetOrGenerateMapUtility.GetOrGenerateMap(outpost.Tile);
+        Console.WriteLine($"{outpost.Label} map defenders: {Pawns(map)}; {outpost.GetInspectString()}");
     }
 }
