@@ -93,18 +93,31 @@ public static class Program
         }
     }
 
-    private static string Settings() => string.Join(", ", typeof(Viltrumites.ViltrumitesSettings).GetFields()
-        .Where(f => !f.IsStatic).Select(f => f.Name + "=" + f.GetValue(Viltrumites.Mod.Settings)));
+    private static string Settings(Viltrumites.ViltrumitesSettings settings = null) => string.Join(", ", typeof(Viltrumites.ViltrumitesSettings).GetFields()
+        .Where(f => !f.IsStatic).Select(f => f.Name + "=" + f.GetValue(settings ?? Viltrumites.Mod.Settings)));
 
     private static void DoSettings()
     {
         Widgets.Drawn.Clear();
         Widgets.Clicks.Add("Allow cross layer flight label");
+        Widgets.Clicks.Add("Rename weak label");
         Widgets.SliderInput[0] = 85f;
         Host.Mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
         Console.WriteLine(string.Join("\n", Widgets.Drawn));
+        Console.WriteLine($"weak xenotype now labelled: {DefDatabase<XenotypeDef>.GetNamed("WeakViltrumite").label}");
         Viltrumites.Mod.Settings.Write();
-        Console.WriteLine("saved: " + File.ReadAllText(Host.Mod.SettingsFilePath(typeof(Viltrumites.ViltrumitesSettings))));
+        string path = Host.Mod.SettingsFilePath(typeof(Viltrumites.ViltrumitesSettings));
+        Console.WriteLine("saved: " + File.ReadAllText(path));
+        Console.WriteLine("reloaded: " + Settings(Reload(path)));
+        File.WriteAllText(path, "<SettingsBlock><WeakenViltrumiteCombat>True</WeakenViltrumiteCombat><WorldFlightTicksPerTile>500</WorldFlightTicksPerTile><HandChopDamagePercent>-20</HandChopDamagePercent></SettingsBlock>");
+        Console.WriteLine("legacy file loaded: " + Settings(Reload(path)));
+    }
+
+    private static Viltrumites.ViltrumitesSettings Reload(string path)
+    {
+        var settings = new Viltrumites.ViltrumitesSettings();
+        Scribe.LoadFromFile(settings, path);
+        return settings;
     }
 
     private static void DoGenes(Map map)
