@@ -23,13 +23,23 @@ public static class Host
         return dir;
     }
 
+    /// <summary>The two other mods that the mod works with, as stand-ins in stubs/: folder and assembly.</summary>
+    public static readonly string[] OtherMods = { "HandToHand", "CombatEvolution" };
+
     /// <summary>What the game does at start: load defs and language, create the mod, run deferred work, bind DefOfs.</summary>
-    public static void Start()
+    public static void Start(bool withOtherMods = false)
     {
         if (Mod != null) return;
         _ = typeof(Viltrumites.Mod).Assembly;
         GenFilePaths.ConfigFolderPath = Path.Combine(Path.GetTempPath(), "ViltrumitesStart", Guid.NewGuid().ToString("N"));
         DirectXmlLoader.LoadDefsFromFolder(Path.Combine(AppContext.BaseDirectory, "GameDefs"));
+        foreach (string other in withOtherMods ? OtherMods : new string[0])
+        {
+            System.Reflection.Assembly.Load(other + "StandIn");
+            ModContentPack pack = new ModContentPack(Path.Combine(ModRoot(), "stubs", other));
+            LoadedModManager.RunningModsListForReading.Add(pack);
+            pack.LoadDefsAndLanguage();
+        }
         ModContentPack content = new ModContentPack(ModRoot());
         LoadedModManager.RunningModsListForReading.Add(content);
         content.LoadDefsAndLanguage();
@@ -63,13 +73,16 @@ public static class Host
 
 public static class Program
 {
+    private const string WithOtherMods = "--with-other-mods";
+
     public static void Main(string[] args)
     {
-        Host.Start();
+        var commands = args.Length > 0 ? args : Console.In.ReadToEnd().Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+        Host.Start(commands.Contains(WithOtherMods));
+        Console.WriteLine($"running mods: {string.Join(", ", LoadedModManager.RunningModsListForReading.Select(m => m.PackageId))}");
         Console.WriteLine($"settings: {Settings()}");
         Console.WriteLine($"harmony patches: {Harmony.GetAllPatchedMethods().Count()} methods; defs bound: {Host.DefsBound}");
-        var commands = args.Length > 0 ? args : Console.In.ReadToEnd().Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-        foreach (string command in commands)
+        foreach (string command in commands.Where(c => c != WithOtherMods))
         {
             Console.WriteLine("> " + command);
             Map map = Host.NewGame();
@@ -88,6 +101,7 @@ public static class Program
                 case "log": DoLog(); break;
                 case "caravan": DoCaravan(); break;
                 case "world": DoWorld(); break;
+                case "compat": DoCompat(map); break;
                 default: Console.WriteLine("unknown command"); break;
             }
         }
@@ -246,7 +260,7 @@ public static class Program
     {
         Viltrumites.Mod.Settings.RegenerateOrgansAndScars = true;
         Pawn pawn = Host.Spawn("EliteViltrumitePawn", map);
-        var injury = (Hediff_Injury)HediffMaker.MakeHediff(DefDatabase<HediffDef>.GetNamed("Cut"), pawn);
+        var injury = (Hediff_Injury)HediffMaker.MakeHediff(DefDatabase<HediffDef>.GetNamed("Crush"), pawn);
         injury.permanent = true;
         pawn.health.AddHediff(injury);
         foreach (BodyPartRecord part in pawn.RaceProps.body.AllParts.Where(p => p.customLabel == "left eye" || p.customLabel == "left arm"))
@@ -309,5 +323,35 @@ public static class Program
         var outpost = Find.WorldObjects.AllWorldObjects.OfType<Viltrumites.ViltrumiteOrbitalOutpost>().First();
         Map map = GetOrGenerateMapUtility.GetOrGenerateMap(outpost.Tile);
         Console.WriteLine($"{outpost.Label} map defenders: {Pawns(map)}; {outpost.GetInspectString()}");
+    }
+
+    private static void DoCompat(Map map)
+    {
+        Pawn elite = Host.Spawn("EliteViltrumitePawn", map);
+        Console.WriteLine($"elite viltrumite genes: {string.Join(", ", elite.genes.GenesListForReading.Select(g => g.def.defName))}; hediffs: {Host.Hediffs(elite)}");
+        Console.WriteLine($"ground strike damage def loaded: {DefDatabase<DamageDef>.GetNamedSilentFail("V_H2H_Damage_GolpePiso") != null}");
+        if (LoadedModManager.RunningModsListForReading.Count > 1) DoCompatWithOtherMods(map, elite);
+    }
+
+    private static void DoCompatWithOtherMods(Map map, Pawn elite)
+    {
+        var gene = elite.genes.GenesListForReading.OfType<CombatEvolution.Gene_AdaptiveExpression>().Single();
+        Console.WriteLine($"adaptive gene: alleles {gene.alleleA} + {gene.alleleB}, max severity {gene.maxSeverity}; expression {elite.health.hediffSet.GetFirstHediffOfDef(DefDatabase<HediffDef>.GetNamed("Adaptive-ExpressionLite")).Severity}");
+        CPAbilities.CPAbilityDef Ability(string name) => DefDatabase<CPAbilities.CPAbilityDef>.GetNamed(name);
+        CPAbilities.CPAbilityDef chop = Ability("V_H2H_ViltrumiteHandChop"), strike = Ability("V_H2H_GolpePiso"), ear = Ability("V_H2H_GolpeOido"), takedown = Ability("CP_H2H_RKO");
+        Console.WriteLine($"ability damage: hand chop {chop.abilityEffect.damageAmount}, ground strike {strike.abilityEffect.damageAmount}, ear strike {ear.abilityEffect.damageAmount}");
+        Pawn human = Host.Spawn("Colonist", map), target = Host.Spawn("EliteViltrumitePawn", map);
+        var humanAbilities = new CPAbilities.CompCPAbilities(human, takedown);
+        var eliteAbilities = new CPAbilities.CompCPAbilities(elite, chop, strike, ear);
+        Console.WriteLine($"human takedown on a viltrumite, blocked: {!humanAbilities.UseOn(takedown, target)}");
+        Viltrumites.Mod.Settings.BlockHumanCqcAgainstViltrumites = false;
+        Console.WriteLine($"with blocking off: used {humanAbilities.UseOn(takedown, target)}; target: {string.Join(", ", target.health.hediffSet.hediffs)}");
+        Console.WriteLine($"undrafted viltrumite has ear strike: {eliteAbilities.HasAbility(ear)}");
+        elite.drafter.Drafted = true;
+        Console.WriteLine($"drafted: {eliteAbilities.HasAbility(ear)}; ear strike used {eliteAbilities.UseOn(ear, target)}; target: {string.Join(", ", target.health.hediffSet.hediffs)}");
+        var gizmos = eliteAbilities.CompGetGizmosExtra().ToList();
+        Console.WriteLine("buttons: " + string.Join(", ", gizmos.Select(g => g.GetType().Name + " " + ((Command)g).defaultLabel)));
+        ((Command_Action)gizmos.Last()).action();
+        Console.WriteLine($"ground strike: human {string.Join(", ", human.health.hediffSet.hediffs)}, stunned {human.stunTicksLeft} ticks");
     }
 }
