@@ -85,6 +85,7 @@ public static class Program
         foreach (string command in commands.Where(c => c != WithOtherMods))
         {
             Console.WriteLine("> " + command);
+            Messages.Shown.Clear();
             Map map = Host.NewGame();
             switch (command)
             {
@@ -147,14 +148,20 @@ public static class Program
 
     private static void DoFly(Map map)
     {
-        foreach (PlanetTile tile in new[] { new PlanetTile(5), new PlanetTile(2, 1) })
+        var outpost = (Viltrumites.ViltrumiteOrbitalOutpost)WorldObjectMaker.MakeWorldObject(DefDatabase<WorldObjectDef>.GetNamed("ViltrumiteOrbitalOutpost"));
+        outpost.Tile = new PlanetTile(3, 1);
+        outpost.SetFaction(Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita));
+        Find.WorldObjects.Add(outpost);
+        foreach (var (tile, crossLayer) in new[] { (new PlanetTile(5), false), (new PlanetTile(2, 1), false), (new PlanetTile(2, 1), true), (outpost.Tile, true) })
         {
+            Viltrumites.Mod.Settings.AllowCrossLayerFlight = crossLayer;
             Pawn pawn = Host.Spawn("EliteViltrumitePawn", map);
             Ability ability = pawn.abilities.GetAbility(Viltrumites.Definitions.V_FlightWorld);
             bool cast = ability.Activate(new GlobalTargetInfo(tile));
-            Console.WriteLine($"fly to {tile}: cast={cast} {string.Join("; ", Messages.Shown)}");
+            Console.WriteLine($"fly to {tile} (cross-layer flight {(crossLayer ? "on" : "off")}): cast={cast} {string.Join("; ", Messages.Shown)}");
+            Messages.Shown.Clear();
             Find.TickManager.DoTicks(2000);
-            Console.WriteLine($"  {pawn.LabelShort} now at {(pawn.Spawned ? pawn.Map.Tile.ToString() : "nowhere")}; {string.Join("; ", Messages.Shown)}");
+            Console.WriteLine($"  {pawn.LabelShort} now at {(pawn.Spawned ? pawn.Map.Tile + " cell " + pawn.Position : "nowhere")}; {string.Join("; ", Messages.Shown)}");
             Messages.Shown.Clear();
         }
     }
