@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using HarmonyLib;
 using RimWorld;
@@ -11,6 +13,22 @@ using Xunit;
 
 public class ModTests
 {
+    // The game is started once for all tests, with the two other mods' stand-ins running beside it.
+    static ModTests() => Host.Start(withOtherMods: true);
+
+    private static int questIds;
+
+    /// <summary>
+    /// Answered ultimatum ids are kept for the whole session, as in the game, while each new game
+    /// counts quest ids from 0; so each test's ultimatum gets an id no other test used.
+    /// </summary>
+    private static Quest NewUltimatum()
+    {
+        Traverse.Create(Find.UniqueIDsManager).Field("nextQuestID").SetValue(questIds += 100);
+        ViltrumiteUltimatumQuestUtility.GenerateFromDebug();
+        return Find.QuestManager.QuestsListForReading.Single();
+    }
+
     [Fact]
     public void StartAppliesThePatches()
     {
@@ -64,8 +82,7 @@ public class ModTests
     public void UnansweredUltimatumEndsWithTheRaid()
     {
         Map map = Host.NewGame();
-        ViltrumiteUltimatumQuestUtility.GenerateFromDebug();
-        Quest quest = Find.QuestManager.QuestsListForReading.Single();
+        Quest quest = NewUltimatum();
         Find.TickManager.DoTicks(599990);
         Assert.False(quest.Historical);
         Find.TickManager.DoTicks(20);
@@ -77,12 +94,239 @@ public class ModTests
     public void JournalButtonReopensTheUltimatumLetter()
     {
         Host.NewGame();
-        ViltrumiteUltimatumQuestUtility.GenerateFromDebug();
         var journal = new MainTabWindow_Quests();
-        journal.Select(Find.QuestManager.QuestsListForReading.Single());
+        journal.Select(NewUltimatum());
         Widgets.Clicks.Add("ViltrumiteQuest.ViewLetter".Translate());
         journal.DoWindowContents(new Rect(0f, 0f, 400f, 600f));
         var dialog = Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Single();
         Assert.Contains("1000", dialog.curNode.text);
+    }
+
+    [Fact]
+    public void CombatBalanceFollowsThePawnsTier()
+    {
+        Map map = Host.NewGame();
+        Faction empire = Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita);
+        Viltrumites.Mod.Settings.EliteStrengthPercent = 150;
+        Viltrumites.Mod.Settings.ConquestStrengthPercent = 200;
+        try
+        {
+            Pawn elite = Host.Spawn("ViltrumiteEmpire_Elite", map, empire);
+            Assert.Equal(1.5f, elite.GetStatValue(StatDefOf.MeleeDamageFactor));
+            Assert.StartsWith("viltumite", elite.story.Childhood.defName);
+            Assert.Equal(2f, Host.Spawn("ConquestPawn", map, empire).GetStatValue(StatDefOf.MeleeDamageFactor));
+            Assert.Equal(1f, Host.Spawn("Colonist", map).GetStatValue(StatDefOf.MeleeDamageFactor));
+        }
+        finally
+        {
+            Viltrumites.Mod.Settings.EliteStrengthPercent = Viltrumites.Mod.Settings.ConquestStrengthPercent = 100;
+        }
+    }
+
+    [Fact]
+    public void EmpDisruptsTheInnerEarAndGroundsTheFlier()
+    {
+        Pawn pawn = Host.Spawn("EliteViltrumitePawn", Host.NewGame());
+        pawn.TakeDamage(new DamageInfo(DamageDefOf.EMP, 10f));
+        Find.TickManager.DoTicks(250);
+        Assert.NotNull(pawn.health.hediffSet.GetFirstHediffOfDef(Definitions.V_InnerEarDisruptedElite));
+        Assert.Null(pawn.health.hediffSet.GetFirstHediffOfDef(Definitions.V_FlightElite));
+    }
+
+    [Fact]
+    public void RegenerationHealsScarsThenInnerOrgansButNeverLimbs()
+    {
+        Pawn pawn = Host.Spawn("EliteViltrumitePawn", Host.NewGame());
+        var scar = (Hediff_Injury)HediffMaker.MakeHediff(DefDatabase<HediffDef>.GetNamed("Crush"), pawn);
+        scar.permanent = true;
+        pawn.health.AddHediff(scar);
+        foreach (BodyPartRecord part in pawn.RaceProps.body.AllParts.Where(p => p.customLabel == "left eye" || p.customLabel == "left arm"))
+            pawn.health.AddHediff(HediffMaker.MakeHediff(HediffDefOf.MissingBodyPart, pawn, part), part);
+        Find.TickManager.DoTicks(2500);
+        Assert.Equal(3, pawn.health.hediffSet.hediffs.Count(h => h == scar || h.def == HediffDefOf.MissingBodyPart));
+        Viltrumites.Mod.Settings.RegenerateOrgansAndScars = true;
+        try
+        {
+            Find.TickManager.DoTicks(1);
+            Assert.DoesNotContain(scar, pawn.health.hediffSet.hediffs);
+            Find.TickManager.DoTicks(5000);
+            Assert.Equal("left arm", pawn.health.hediffSet.hediffs.Single(h => h.def == HediffDefOf.MissingBodyPart).Part.Label);
+        }
+        finally
+        {
+            Viltrumites.Mod.Settings.RegenerateOrgansAndScars = false;
+        }
+    }
+
+    [Fact]
+    public void OnlyAllFlierCaravansFlyOverImpassableTiles()
+    {
+        Host.NewGame();
+        PlanetLayer surface = Find.WorldGrid.Surface;
+        for (int z = 0; z < surface.height - 1; z++) surface.impassable[surface.TileAt(2, z).tileId] = true;
+        Caravan Form(params string[] kinds)
+        {
+            Caravan caravan = (Caravan)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Caravan);
+            caravan.Tile = surface.TileAt(0, 0);
+            foreach (string kind in kinds) caravan.AddPawn(PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed(kind), Faction.OfPlayer));
+            Find.WorldObjects.Add(caravan);
+            caravan.pather.StartPath(surface.TileAt(4, 0));
+            return caravan;
+        }
+        Caravan fliers = Form("EliteViltrumitePawn", "LegendaryViltrumitePawn"), mixed = Form("EliteViltrumitePawn", "Colonist");
+        Assert.Equal(5, fliers.pather.curPath.NodesForReading.Count);
+        Assert.Equal(300f, fliers.pather.curPath.TotalCost);
+        Assert.Equal(60, fliers.TicksPerMove);
+        Assert.Equal(300, mixed.TicksPerMove);
+        Find.TickManager.DoTicks(240);
+        Assert.Equal(surface.TileAt(4, 0), fliers.Tile);
+        Assert.DoesNotContain(mixed.pather.curPath.NodesForReading, t => t == surface.TileAt(2, 0));
+    }
+
+    [Fact]
+    public void PayNeedsTheWholeDemandAndTakesIt()
+    {
+        Map map = Host.NewGame();
+        GenSpawn.Spawn(ThingMaker.MakeThing(ThingDefOf.Silver), map.Center, map).stackCount = 600;
+        Quest quest = NewUltimatum();
+        var letter = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_ViltrumiteUltimatum>().Single();
+        Assert.True(letter.Choices.First().disabled);
+        GenSpawn.Spawn(ThingMaker.MakeThing(ThingDefOf.Silver), map.Center, map).stackCount = 500;
+        letter.Choices.First().action();
+        Assert.Equal(QuestState.EndedSuccess, quest.State);
+        Assert.Equal(100, ViltrumiteUltimatumQuestUtility.CountSilver(map));
+        Find.TickManager.DoTicks(600001);
+        Assert.DoesNotContain(map.mapPawns.AllPawnsSpawned, p => p.Faction != Faction.OfPlayer);
+    }
+
+    [Fact]
+    public void RefusingTheUltimatumSendsOneRaid()
+    {
+        Map map = Host.NewGame();
+        NewUltimatum();
+        Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_ViltrumiteUltimatum>().Single().Choices.ElementAt(1).action();
+        Find.TickManager.DoTicks(600001);
+        Assert.Single(map.mapPawns.AllPawnsSpawned, p => p.kindDef.defName == "ViltrumiteEmpire_Weak");
+    }
+
+    [Fact]
+    public void ConquestArrivesAfterTheWarningOnlyWhenHostile()
+    {
+        Map map = Host.NewGame();
+        ViltrumiteConquestQuestUtility.GenerateFromDebug();
+        Assert.Empty(Find.QuestManager.QuestsListForReading);
+        Faction empire = Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita);
+        empire.TryAffectGoodwillWith(Faction.OfPlayer, empire.GoodwillToMakeHostile(Faction.OfPlayer));
+        ViltrumiteConquestQuestUtility.GenerateFromDebug();
+        Quest quest = Find.QuestManager.QuestsListForReading.Single();
+        Find.TickManager.DoTicks(ViltrumiteConquestQuestUtility.ArrivalTicks - 10);
+        Assert.DoesNotContain(map.mapPawns.AllPawnsSpawned, p => p.kindDef.defName == "ConquestPawn");
+        Find.TickManager.DoTicks(20);
+        Pawn conquest = map.mapPawns.AllPawnsSpawned.Single(p => p.kindDef.defName == "ConquestPawn");
+        conquest.Kill(null);
+        Find.TickManager.DoTicks(1);
+        Assert.Equal(QuestState.EndedSuccess, quest.State);
+    }
+
+    [Fact]
+    public void EmpireSettlementsGetNumbersAndGuardedOrbitalOutposts()
+    {
+        Host.NewGame();
+        Settlement settlement = (Settlement)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Settlement);
+        settlement.Tile = new PlanetTile(44);
+        settlement.SetFaction(Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita));
+        Find.WorldObjects.Add(settlement);
+        Find.TickManager.DoTicks(600);
+        var outpost = Find.WorldObjects.AllWorldObjects.OfType<ViltrumiteOrbitalOutpost>().Single();
+        Assert.Equal(1, outpost.Tile.layerId);
+        Assert.EndsWith(outpost.outpostNumber.ToString("000"), settlement.Name);
+        Map map = GetOrGenerateMapUtility.GetOrGenerateMap(outpost.Tile);
+        Assert.Equal(10, map.mapPawns.AllPawnsSpawned.Count(p => p.Faction == settlement.Faction));
+    }
+
+    [Fact]
+    public void EmpireFactionGetsTheImperialIdeology()
+    {
+        Host.NewGame();
+        Faction empire = Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita);
+        Assert.Equal("ViltrumiteFaction.Name".Translate().ToString(), empire.Name);
+        var precepts = empire.ideos.PrimaryIdeo.PreceptsListForReading;
+        Assert.Single(precepts, p => p.def.issue?.defName == "Raiding");
+        Assert.Equal("ViltrumiteIdeo.LeaderRole".Translate().ToString(), precepts.OfType<Precept_Role>().First(p => p.def.defName == "IdeoRole_Leader").Name);
+    }
+
+    [Fact]
+    public void HandToHandRulesShieldViltrumites()
+    {
+        Map map = Host.NewGame();
+        var takedown = DefDatabase<CPAbilities.CPAbilityDef>.GetNamed("CP_H2H_RKO");
+        var ear = DefDatabase<CPAbilities.CPAbilityDef>.GetNamed("V_H2H_GolpeOido");
+        Pawn human = Host.Spawn("Colonist", map), elite = Host.Spawn("EliteViltrumitePawn", map), target = Host.Spawn("EliteViltrumitePawn", map);
+        Assert.Equal(30f, DefDatabase<CPAbilities.CPAbilityDef>.GetNamed("V_H2H_ViltrumiteHandChop").abilityEffect.damageAmount);
+        Assert.False(new CPAbilities.CompCPAbilities(human, takedown).UseOn(takedown, target));
+        Viltrumites.Mod.Settings.BlockHumanCqcAgainstViltrumites = false;
+        try
+        {
+            Assert.True(new CPAbilities.CompCPAbilities(human, takedown).UseOn(takedown, target));
+            Assert.Equal(0.4f, target.health.hediffSet.GetFirstHediffOfDef(takedown.abilityEffect.hediff).Severity, 3);
+        }
+        finally
+        {
+            Viltrumites.Mod.Settings.BlockHumanCqcAgainstViltrumites = true;
+        }
+        var abilities = new CPAbilities.CompCPAbilities(elite, ear);
+        Assert.False(abilities.HasAbility(ear));
+        elite.drafter.Drafted = true;
+        Assert.True(abilities.UseOn(ear, target));
+        Assert.Equal(0.4f, target.health.hediffSet.GetFirstHediffOfDef(Definitions.V_InnerEarDisruptedElite).Severity, 3);
+    }
+
+    [Fact]
+    public void AdaptiveGeneIsCappedByTheLineage()
+    {
+        Pawn pawn = Host.Spawn("EliteViltrumitePawn", Host.NewGame());
+        var gene = pawn.genes.GenesListForReading.OfType<CombatEvolution.Gene_AdaptiveExpression>().Single();
+        Assert.InRange(gene.alleleA, 0.25f, 0.4f);
+        Assert.Equal(gene.alleleA + gene.alleleB, gene.maxSeverity);
+        Hediff expression = pawn.health.hediffSet.GetFirstHediffOfDef(DefDatabase<HediffDef>.GetNamed("Adaptive-ExpressionLite"));
+        expression.Severity = 2f;
+        Find.TickManager.DoTicks(250);
+        Assert.Equal(gene.maxSeverity, expression.Severity);
+        Assert.Empty(Host.Spawn("Colonist", Find.CurrentMap).genes.GenesListForReading);
+    }
+
+    [Fact]
+    public void LogFilterDropsOnlyInvalidMapIndexErrors()
+    {
+        Log.Messages.Clear();
+        Log.ErrorOnce("Thing Human42 is associated with invalid map index 0", 42);
+        Log.ErrorOnce("Thing Human42 is associated with invalid map index 1", 43);
+        Assert.Equal(new[] { "Error: Thing Human42 is associated with invalid map index 1" }, Log.Messages);
+    }
+
+    [Fact]
+    public void LegacySettingsFileIsMigratedAndClamped()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+        File.WriteAllText(path, "<SettingsBlock><StrengthenViltrumiteCombat>True</StrengthenViltrumiteCombat><WorldFlightTicksPerTile>5</WorldFlightTicksPerTile><EarStrikeDamagePercent>900</EarStrikeDamagePercent></SettingsBlock>");
+        var settings = new ViltrumitesSettings();
+        Scribe.LoadFromFile(settings, path);
+        Assert.Equal(150, settings.LegendaryResistancePercent);
+        Assert.False(settings.StrengthenViltrumiteCombat);
+        Assert.Equal(15, settings.WorldFlightTicksPerTile);
+        Assert.Equal(200, settings.EarStrikeDamagePercent);
+        File.WriteAllText(path, "<SettingsBlock><CombatPercentSettingsMigrated>True</CombatPercentSettingsMigrated><WeakenViltrumiteCombat>True</WeakenViltrumiteCombat></SettingsBlock>");
+        Scribe.LoadFromFile(settings = new ViltrumitesSettings(), path);
+        Assert.Equal(100, settings.WeakStrengthPercent);
+    }
+
+    [Fact]
+    public void DebugActionBuildsConquestFromTheTemplate()
+    {
+        Map map = Host.NewGame();
+        AccessTools.Method(typeof(ViltrumiteDebugActions), "SpawnImperialTemplate").Invoke(null, null);
+        Pawn conquest = map.mapPawns.AllPawnsSpawned.Single();
+        Assert.Equal("CONQUEST", conquest.LabelShort);
+        Assert.Contains(conquest.health.hediffSet.hediffs, h => h.def == HediffDefOf.MissingBodyPart);
     }
 }
