@@ -94,11 +94,8 @@ public class ModTests
     public void JournalButtonReopensTheUltimatumLetter()
     {
         Host.NewGame();
-        var journal = new MainTabWindow_Quests();
-        journal.Select(NewUltimatum());
-        Widgets.Clicks.Add("ViltrumiteQuest.ViewLetter".Translate());
-        journal.DoWindowContents(new Rect(0f, 0f, 400f, 600f));
-        var dialog = Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Single();
+        var dialog = Host.PressViewLetter(NewUltimatum());
+        Assert.Single(Find.WindowStack.Windows.OfType<Dialog_NodeTree>());
         Assert.Contains("1000", dialog.curNode.text);
     }
 
@@ -106,7 +103,7 @@ public class ModTests
     public void CombatBalanceFollowsThePawnsTier()
     {
         Map map = Host.NewGame();
-        Faction empire = Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita);
+        Faction empire = Host.Empire;
         Viltrumites.Mod.Settings.EliteStrengthPercent = 150;
         Viltrumites.Mod.Settings.ConquestStrengthPercent = 200;
         try
@@ -137,11 +134,7 @@ public class ModTests
     public void RegenerationHealsScarsThenInnerOrgansButNeverLimbs()
     {
         Pawn pawn = Host.Spawn("EliteViltrumitePawn", Host.NewGame());
-        var scar = (Hediff_Injury)HediffMaker.MakeHediff(DefDatabase<HediffDef>.GetNamed("Crush"), pawn);
-        scar.permanent = true;
-        pawn.health.AddHediff(scar);
-        foreach (BodyPartRecord part in pawn.RaceProps.body.AllParts.Where(p => p.customLabel == "left eye" || p.customLabel == "left arm"))
-            pawn.health.AddHediff(HediffMaker.MakeHediff(HediffDefOf.MissingBodyPart, pawn, part), part);
+        Hediff_Injury scar = Host.Wound(pawn);
         Find.TickManager.DoTicks(2500);
         Assert.Equal(3, pawn.health.hediffSet.hediffs.Count(h => h == scar || h.def == HediffDefOf.MissingBodyPart));
         Viltrumites.Mod.Settings.RegenerateOrgansAndScars = true;
@@ -162,18 +155,9 @@ public class ModTests
     public void OnlyAllFlierCaravansFlyOverImpassableTiles()
     {
         Host.NewGame();
+        Host.WallOffSurface();
         PlanetLayer surface = Find.WorldGrid.Surface;
-        for (int z = 0; z < surface.height - 1; z++) surface.impassable[surface.TileAt(2, z).tileId] = true;
-        Caravan Form(params string[] kinds)
-        {
-            Caravan caravan = (Caravan)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Caravan);
-            caravan.Tile = surface.TileAt(0, 0);
-            foreach (string kind in kinds) caravan.AddPawn(PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed(kind), Faction.OfPlayer));
-            Find.WorldObjects.Add(caravan);
-            caravan.pather.StartPath(surface.TileAt(4, 0));
-            return caravan;
-        }
-        Caravan fliers = Form("EliteViltrumitePawn", "LegendaryViltrumitePawn"), mixed = Form("EliteViltrumitePawn", "Colonist");
+        Caravan fliers = Host.FormCaravan("EliteViltrumitePawn", "LegendaryViltrumitePawn"), mixed = Host.FormCaravan("EliteViltrumitePawn", "Colonist");
         Assert.Equal(5, fliers.pather.curPath.NodesForReading.Count);
         Assert.Equal(300f, fliers.pather.curPath.TotalCost);
         Assert.Equal(60, fliers.TicksPerMove);
@@ -215,8 +199,7 @@ public class ModTests
         Map map = Host.NewGame();
         ViltrumiteConquestQuestUtility.GenerateFromDebug();
         Assert.Empty(Find.QuestManager.QuestsListForReading);
-        Faction empire = Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita);
-        empire.TryAffectGoodwillWith(Faction.OfPlayer, empire.GoodwillToMakeHostile(Faction.OfPlayer));
+        Host.MakeEmpireHostile();
         ViltrumiteConquestQuestUtility.GenerateFromDebug();
         Quest quest = Find.QuestManager.QuestsListForReading.Single();
         Find.TickManager.DoTicks(ViltrumiteConquestQuestUtility.ArrivalTicks - 10);
@@ -232,10 +215,7 @@ public class ModTests
     public void EmpireSettlementsGetNumbersAndGuardedOrbitalOutposts()
     {
         Host.NewGame();
-        Settlement settlement = (Settlement)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Settlement);
-        settlement.Tile = new PlanetTile(44);
-        settlement.SetFaction(Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita));
-        Find.WorldObjects.Add(settlement);
+        Settlement settlement = Host.Place<Settlement>(WorldObjectDefOf.Settlement, new PlanetTile(44), Host.Empire);
         Find.TickManager.DoTicks(600);
         var outpost = Find.WorldObjects.AllWorldObjects.OfType<ViltrumiteOrbitalOutpost>().Single();
         Assert.Equal(1, outpost.Tile.layerId);
@@ -248,7 +228,7 @@ public class ModTests
     public void EmpireFactionGetsTheImperialIdeology()
     {
         Host.NewGame();
-        Faction empire = Find.FactionManager.FirstFactionOfDef(Definitions.ImperioViltrumita);
+        Faction empire = Host.Empire;
         Assert.Equal("ViltrumiteFaction.Name".Translate().ToString(), empire.Name);
         var precepts = empire.ideos.PrimaryIdeo.PreceptsListForReading;
         Assert.Single(precepts, p => p.def.issue?.defName == "Raiding");
@@ -309,14 +289,13 @@ public class ModTests
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
         File.WriteAllText(path, "<SettingsBlock><StrengthenViltrumiteCombat>True</StrengthenViltrumiteCombat><WorldFlightTicksPerTile>5</WorldFlightTicksPerTile><EarStrikeDamagePercent>900</EarStrikeDamagePercent></SettingsBlock>");
-        var settings = new ViltrumitesSettings();
-        Scribe.LoadFromFile(settings, path);
+        var settings = Host.LoadSettings(path);
         Assert.Equal(150, settings.LegendaryResistancePercent);
         Assert.False(settings.StrengthenViltrumiteCombat);
         Assert.Equal(15, settings.WorldFlightTicksPerTile);
         Assert.Equal(200, settings.EarStrikeDamagePercent);
         File.WriteAllText(path, "<SettingsBlock><CombatPercentSettingsMigrated>True</CombatPercentSettingsMigrated><WeakenViltrumiteCombat>True</WeakenViltrumiteCombat></SettingsBlock>");
-        Scribe.LoadFromFile(settings = new ViltrumitesSettings(), path);
+        settings = Host.LoadSettings(path);
         Assert.Equal(100, settings.WeakStrengthPercent);
     }
 

@@ -55,11 +55,68 @@ public static class Host
         new Game().World = new World(10, 10, 4, 4);
         Find.FactionManager.Add(new Faction(FactionDefOf.PlayerColony, "Colony"));
         FactionGenerator.NewGeneratedFaction(Find.WorldGrid.Surface, new FactionGeneratorParms(Viltrumites.Definitions.ImperioViltrumita));
-        Settlement home = (Settlement)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Settlement);
-        home.Tile = new PlanetTile(0);
-        home.SetFaction(Faction.OfPlayer);
-        Find.WorldObjects.Add(home);
-        return MapGenerator.GenerateMap(MapGenerator.DefaultMapSize, home, null);
+        return MapGenerator.GenerateMap(MapGenerator.DefaultMapSize, Place<Settlement>(WorldObjectDefOf.Settlement, new PlanetTile(0), Faction.OfPlayer), null);
+    }
+
+    public static Faction Empire => Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita);
+
+    /// <summary>Puts a world object of the def on the tile for the faction, as world generation does.</summary>
+    public static T Place<T>(WorldObjectDef def, PlanetTile tile, Faction faction) where T : WorldObject
+    {
+        T worldObject = (T)WorldObjectMaker.MakeWorldObject(def);
+        worldObject.Tile = tile;
+        worldObject.SetFaction(faction);
+        Find.WorldObjects.Add(worldObject);
+        return worldObject;
+    }
+
+    /// <summary>Forms a player caravan of the kinds on the surface's first tile and sends it four tiles along.</summary>
+    public static Caravan FormCaravan(params string[] kinds)
+    {
+        PlanetLayer surface = Find.WorldGrid.Surface;
+        Caravan caravan = Place<Caravan>(WorldObjectDefOf.Caravan, surface.TileAt(0, 0), Faction.OfPlayer);
+        foreach (string kind in kinds) caravan.AddPawn(PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed(kind), Faction.OfPlayer));
+        caravan.pather.StartPath(surface.TileAt(4, 0));
+        return caravan;
+    }
+
+    /// <summary>Makes the surface's third column impassable but for its last tile.</summary>
+    public static void WallOffSurface()
+    {
+        PlanetLayer surface = Find.WorldGrid.Surface;
+        for (int z = 0; z < surface.height - 1; z++) surface.impassable[surface.TileAt(2, z).tileId] = true;
+    }
+
+    /// <summary>Gives the pawn a scar, a lost left eye and a lost left arm; returns the scar.</summary>
+    public static Hediff_Injury Wound(Pawn pawn)
+    {
+        var scar = (Hediff_Injury)HediffMaker.MakeHediff(DefDatabase<HediffDef>.GetNamed("Crush"), pawn);
+        scar.permanent = true;
+        pawn.health.AddHediff(scar);
+        foreach (BodyPartRecord part in pawn.RaceProps.body.AllParts.Where(p => p.customLabel == "left eye" || p.customLabel == "left arm"))
+            pawn.health.AddHediff(HediffMaker.MakeHediff(HediffDefOf.MissingBodyPart, pawn, part), part);
+        return scar;
+    }
+
+    public static void MakeEmpireHostile() => Empire.TryAffectGoodwillWith(Faction.OfPlayer, Empire.GoodwillToMakeHostile(Faction.OfPlayer));
+
+    /// <summary>Presses "View letter" in the quests tab with the quest selected; returns the dialog on top.</summary>
+    public static Dialog_NodeTree PressViewLetter(Quest quest)
+    {
+        var journal = new MainTabWindow_Quests();
+        journal.Select(quest);
+        Widgets.Clicks.Add("ViltrumiteQuest.ViewLetter".Translate());
+        journal.DoWindowContents(new Rect(0f, 0f, 400f, 600f));
+        return TopDialog;
+    }
+
+    public static Dialog_NodeTree TopDialog => Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Last();
+
+    public static Viltrumites.ViltrumitesSettings LoadSettings(string path)
+    {
+        var settings = new Viltrumites.ViltrumitesSettings();
+        Scribe.LoadFromFile(settings, path);
+        return settings;
     }
 
     public static Pawn Spawn(string kind, Map map, Faction faction = null)
@@ -123,16 +180,9 @@ public static class Program
         Viltrumites.Mod.Settings.Write();
         string path = Host.Mod.SettingsFilePath(typeof(Viltrumites.ViltrumitesSettings));
         Console.WriteLine("saved: " + File.ReadAllText(path));
-        Console.WriteLine("reloaded: " + Settings(Reload(path)));
+        Console.WriteLine("reloaded: " + Settings(Host.LoadSettings(path)));
         File.WriteAllText(path, "<SettingsBlock><WeakenViltrumiteCombat>True</WeakenViltrumiteCombat><WorldFlightTicksPerTile>500</WorldFlightTicksPerTile><HandChopDamagePercent>-20</HandChopDamagePercent></SettingsBlock>");
-        Console.WriteLine("legacy file loaded: " + Settings(Reload(path)));
-    }
-
-    private static Viltrumites.ViltrumitesSettings Reload(string path)
-    {
-        var settings = new Viltrumites.ViltrumitesSettings();
-        Scribe.LoadFromFile(settings, path);
-        return settings;
+        Console.WriteLine("legacy file loaded: " + Settings(Host.LoadSettings(path)));
     }
 
     private static void DoGenes(Map map)
@@ -148,10 +198,7 @@ public static class Program
 
     private static void DoFly(Map map)
     {
-        var outpost = (Viltrumites.ViltrumiteOrbitalOutpost)WorldObjectMaker.MakeWorldObject(DefDatabase<WorldObjectDef>.GetNamed("ViltrumiteOrbitalOutpost"));
-        outpost.Tile = new PlanetTile(3, 1);
-        outpost.SetFaction(Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita));
-        Find.WorldObjects.Add(outpost);
+        var outpost = Host.Place<Viltrumites.ViltrumiteOrbitalOutpost>(DefDatabase<WorldObjectDef>.GetNamed("ViltrumiteOrbitalOutpost"), new PlanetTile(3, 1), Host.Empire);
         foreach (var (tile, crossLayer) in new[] { (new PlanetTile(5), false), (new PlanetTile(2, 1), false), (new PlanetTile(2, 1), true), (outpost.Tile, true) })
         {
             Viltrumites.Mod.Settings.AllowCrossLayerFlight = crossLayer;
@@ -179,30 +226,29 @@ public static class Program
             letter.OpenLetter();
             if (answer == 0)
             {
-                Console.WriteLine("  with 900 silver: " + Options(Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Last()));
+                Console.WriteLine("  with 900 silver: " + Options(Host.TopDialog));
                 GenSpawn.Spawn(ThingMaker.MakeThing(ThingDefOf.Silver), map.Center, map).stackCount = 500;
                 letter.OpenLetter();
             }
-            Dialog_NodeTree dialog = Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Last();
+            Dialog_NodeTree dialog = Host.TopDialog;
             DiaOption option = dialog.curNode.options[answer];
             option.Activate(dialog);
             Console.WriteLine($"  answered '{option.text}': {quest.State}, {quest.description}; silver {Viltrumites.ViltrumiteUltimatumQuestUtility.CountSilver(map)}; letters: {Letters()}; pawns: {Pawns(map)}");
         }
-        PressViewLetter(quest);
+        ShowViewLetter(quest);
         Find.TickManager.DoTicks(600001);
         Console.WriteLine($"after 10 days: {quest.State}, {quest.description}; pawns: {Pawns(map)}");
     }
 
     private static void DoConquest(Map map)
     {
-        Faction empire = Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita);
         Viltrumites.ViltrumiteConquestQuestUtility.GenerateFromDebug();
         Console.WriteLine($"while not hostile: quests {Find.QuestManager.QuestsListForReading.Count}; {string.Join("; ", Messages.Shown)}");
-        empire.TryAffectGoodwillWith(Faction.OfPlayer, empire.GoodwillToMakeHostile(Faction.OfPlayer));
+        Host.MakeEmpireHostile();
         Viltrumites.ViltrumiteConquestQuestUtility.GenerateFromDebug();
         Quest quest = Find.QuestManager.QuestsListForReading.Last();
         Console.WriteLine($"quest: {quest.name}; letters: {Letters()}");
-        PressViewLetter(quest);
+        ShowViewLetter(quest);
         Find.TickManager.DoTicks(Viltrumites.ViltrumiteConquestQuestUtility.ArrivalTicks + 1);
         Console.WriteLine($"after 14 days: {quest.description}; letters: {Letters()}; pawns: {Pawns(map)}");
         map.mapPawns.AllPawnsSpawned.Last().Kill(null);
@@ -210,13 +256,9 @@ public static class Program
         Console.WriteLine($"conquest killed: {quest.State}, {quest.description}");
     }
 
-    private static void PressViewLetter(Quest quest)
+    private static void ShowViewLetter(Quest quest)
     {
-        var journal = new MainTabWindow_Quests();
-        journal.Select(quest);
-        Widgets.Clicks.Add("View letter");
-        journal.DoWindowContents(new Rect(0f, 0f, 400f, 600f));
-        var dialog = Find.WindowStack.Windows.OfType<Dialog_NodeTree>().Last();
+        var dialog = Host.PressViewLetter(quest);
         Console.WriteLine($"journal opened letter: {dialog.curNode.text} {Options(dialog)}");
     }
 
@@ -244,7 +286,7 @@ public static class Program
         Viltrumites.Mod.Settings.ConquestStrengthPercent = 200;
         foreach (string kind in new[] { "ViltrumiteEmpire_Elite", "ConquestPawn", "LegendaryViltrumitePawn" })
         {
-            Pawn pawn = Host.Spawn(kind, map, Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita));
+            Pawn pawn = Host.Spawn(kind, map, Host.Empire);
             Console.WriteLine($"{kind}: {pawn.Name.ToStringFull} of {pawn.Faction}, xenotype {pawn.genes.Xenotype?.defName}");
             Console.WriteLine("  genes: " + string.Join(", ", pawn.genes.GenesListForReading.Select(g => g.def.defName)));
             Console.WriteLine("  hediffs: " + Host.Hediffs(pawn));
@@ -267,11 +309,7 @@ public static class Program
     {
         Viltrumites.Mod.Settings.RegenerateOrgansAndScars = true;
         Pawn pawn = Host.Spawn("EliteViltrumitePawn", map);
-        var injury = (Hediff_Injury)HediffMaker.MakeHediff(DefDatabase<HediffDef>.GetNamed("Crush"), pawn);
-        injury.permanent = true;
-        pawn.health.AddHediff(injury);
-        foreach (BodyPartRecord part in pawn.RaceProps.body.AllParts.Where(p => p.customLabel == "left eye" || p.customLabel == "left arm"))
-            pawn.health.AddHediff(HediffMaker.MakeHediff(HediffDefOf.MissingBodyPart, pawn, part), part);
+        Host.Wound(pawn);
         string Wounds() => string.Join(", ", pawn.health.hediffSet.hediffs.Where(h => h is Hediff_Injury || h.def == HediffDefOf.MissingBodyPart).Select(h => h.def.defName + (h.Part != null ? " " + h.Part.Label : "")));
         Console.WriteLine("wounded: " + Wounds());
         for (int hour = 1; hour <= 3; hour++)
@@ -283,9 +321,8 @@ public static class Program
 
     private static void DoEmpire()
     {
-        Faction empire = Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita);
-        Ideo ideo = empire.ideos.PrimaryIdeo;
-        Console.WriteLine($"faction: {empire.Name}; ideology: {ideo.name} ({ideo.adjective}, {ideo.memberName}), leader {ideo.leaderTitleMale}, worship room {ideo.WorshipRoomLabel}");
+        Ideo ideo = Host.Empire.ideos.PrimaryIdeo;
+        Console.WriteLine($"faction: {Host.Empire.Name}; ideology: {ideo.name} ({ideo.adjective}, {ideo.memberName}), leader {ideo.leaderTitleMale}, worship room {ideo.WorshipRoomLabel}");
         Console.WriteLine("precepts: " + string.Join(", ", ideo.PreceptsListForReading.Select(p => p.def.defName + (p is Precept_Role ? " \"" + p.Name + "\"" : ""))));
     }
 
@@ -298,15 +335,10 @@ public static class Program
 
     private static void DoCaravan()
     {
-        PlanetLayer surface = Find.WorldGrid.Surface;
-        for (int z = 0; z < surface.height - 1; z++) surface.impassable[surface.TileAt(2, z).tileId] = true;
+        Host.WallOffSurface();
         foreach (string[] kinds in new[] { new[] { "EliteViltrumitePawn", "LegendaryViltrumitePawn" }, new[] { "EliteViltrumitePawn", "Colonist" } })
         {
-            Caravan caravan = (Caravan)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Caravan);
-            caravan.Tile = surface.TileAt(0, 0);
-            foreach (string kind in kinds) caravan.AddPawn(PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed(kind), Faction.OfPlayer));
-            Find.WorldObjects.Add(caravan);
-            caravan.pather.StartPath(surface.TileAt(4, 0));
+            Caravan caravan = Host.FormCaravan(kinds);
             Console.WriteLine($"caravan of {string.Join(", ", kinds)}: path {string.Join(" ", caravan.pather.curPath.NodesForReading)}, cost {caravan.pather.curPath.TotalCost}; {caravan.TicksPerMoveExplanation}");
             int ticks = 0;
             for (; caravan.pather.moving; ticks++) Find.TickManager.DoTicks(1);
@@ -316,16 +348,9 @@ public static class Program
 
     private static void DoWorld()
     {
-        Faction empire = Find.FactionManager.FirstFactionOfDef(Viltrumites.Definitions.ImperioViltrumita);
-        foreach (int tile in new[] { 44, 47 })
-        {
-            Settlement settlement = (Settlement)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Settlement);
-            settlement.Tile = new PlanetTile(tile);
-            settlement.SetFaction(empire);
-            Find.WorldObjects.Add(settlement);
-        }
+        foreach (int tile in new[] { 44, 47 }) Host.Place<Settlement>(WorldObjectDefOf.Settlement, new PlanetTile(tile), Host.Empire);
         Find.TickManager.DoTicks(600);
-        foreach (Settlement settlement in Find.WorldObjects.Settlements.Where(s => s.Faction == empire))
+        foreach (Settlement settlement in Find.WorldObjects.Settlements.Where(s => s.Faction == Host.Empire))
             Console.WriteLine($"{settlement.Tile}: {settlement.Label} ({settlement.GetType().Name})");
         var outpost = Find.WorldObjects.AllWorldObjects.OfType<Viltrumites.ViltrumiteOrbitalOutpost>().First();
         Map map = GetOrGenerateMapUtility.GetOrGenerateMap(outpost.Tile);
