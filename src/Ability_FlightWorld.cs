@@ -34,7 +34,8 @@ public class Ability_FlightWorld : Ability
         }
 
         // An outpost on the target tile is attacked from its map edge; any other map parent there
-        // is landed on, and with none the traveler picks its own fallback on arrival.
+        // with a loaded map is landed on. Otherwise the traveler picks its own fallback on arrival,
+        // generating the map when there is none yet.
         TransportersArrivalAction arrivalAction = null;
         ViltrumiteOrbitalOutpost outpost = Find.WorldObjects.WorldObjectAt<ViltrumiteOrbitalOutpost>(target.Tile);
         MapParent mapParent = Find.WorldObjects.WorldObjectAt<MapParent>(target.Tile);
@@ -42,7 +43,7 @@ public class Ability_FlightWorld : Ability
         {
             arrivalAction = new ViltrumiteArrivalAction_AttackOutpostEdge(outpost);
         }
-        else if (mapParent != null)
+        else if (mapParent != null && mapParent.HasMap)
         {
             arrivalAction = new ViltrumiteArrivalAction_LandInSpecificCell(mapParent, pawn);
         }

@@ -66,6 +66,16 @@ public class ModTests
     }
 
     [Fact]
+    public void WorldFlightOntoAnUnvisitedSettlementLandsOnItsNewMap()
+    {
+        Pawn pawn = Host.Spawn("EliteViltrumitePawn", Host.NewGame());
+        Settlement settlement = Host.Place<Settlement>(WorldObjectDefOf.Settlement, new PlanetTile(7), null);
+        Assert.True(pawn.abilities.GetAbility(Definitions.V_FlightWorld).Activate(new GlobalTargetInfo(settlement.Tile)));
+        Find.TickManager.DoTicks(2000);
+        Assert.Same(settlement.Map, pawn.Map);
+    }
+
+    [Fact]
     public void CrossLayerFlightFollowsTheSetting()
     {
         Map home = Host.NewGame();

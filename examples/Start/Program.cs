@@ -199,7 +199,8 @@ public static class Program
     private static void DoFly(Map map)
     {
         var outpost = Host.Place<Viltrumites.ViltrumiteOrbitalOutpost>(DefDatabase<WorldObjectDef>.GetNamed("ViltrumiteOrbitalOutpost"), new PlanetTile(3, 1), Host.Empire);
-        foreach (var (tile, crossLayer) in new[] { (new PlanetTile(5), false), (new PlanetTile(2, 1), false), (new PlanetTile(2, 1), true), (outpost.Tile, true) })
+        var settlement = Host.Place<Settlement>(WorldObjectDefOf.Settlement, new PlanetTile(7), null);
+        foreach (var (tile, crossLayer) in new[] { (new PlanetTile(5), false), (new PlanetTile(2, 1), false), (new PlanetTile(2, 1), true), (outpost.Tile, true), (settlement.Tile, false) })
         {
             Viltrumites.Mod.Settings.AllowCrossLayerFlight = crossLayer;
             Pawn pawn = Host.Spawn("EliteViltrumitePawn", map);
