@@ -295,6 +295,19 @@ public class ModTests
     }
 
     [Fact]
+    public void RenameCheckboxRenamesTheWeakXenotypeAndPawnKindAndRestoresThem()
+    {
+        XenotypeDef xenotype = DefDatabase<XenotypeDef>.GetNamed("WeakViltrumite");
+        PawnKindDef kind = DefDatabase<PawnKindDef>.GetNamed("WeakViltrumitePawn");
+        foreach (var expected in new[] { ("Viltrumite", "viltrumite"), ("weak viltrumite", "weak viltrumite") })
+        {
+            Widgets.Clicks.Add("Rename weak label");
+            Host.Mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
+            Assert.Equal(expected, (xenotype.label, kind.label));
+        }
+    }
+
+    [Fact]
     public void LegacySettingsFileIsMigratedAndClamped()
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");

@@ -176,7 +176,10 @@ public static class Program
         Widgets.SliderInput[0] = 85f;
         Host.Mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
         Console.WriteLine(string.Join("\n", Widgets.Drawn));
-        Console.WriteLine($"weak xenotype now labelled: {DefDatabase<XenotypeDef>.GetNamed("WeakViltrumite").label}");
+        Console.WriteLine("rename ticked: " + WeakLabels());
+        Widgets.Clicks.Add("Rename weak label");
+        Host.Mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
+        Console.WriteLine("rename unticked: " + WeakLabels());
         Viltrumites.Mod.Settings.Write();
         string path = Host.Mod.SettingsFilePath(typeof(Viltrumites.ViltrumitesSettings));
         Console.WriteLine("saved: " + File.ReadAllText(path));
@@ -184,6 +187,8 @@ public static class Program
         File.WriteAllText(path, "<SettingsBlock><WeakenViltrumiteCombat>True</WeakenViltrumiteCombat><WorldFlightTicksPerTile>500</WorldFlightTicksPerTile><HandChopDamagePercent>-20</HandChopDamagePercent></SettingsBlock>");
         Console.WriteLine("legacy file loaded: " + Settings(Host.LoadSettings(path)));
     }
+
+    private static string WeakLabels() => $"weak xenotype labelled {DefDatabase<XenotypeDef>.GetNamed("WeakViltrumite").label}, pawn kind labelled {DefDatabase<PawnKindDef>.GetNamed("WeakViltrumitePawn").label}";
 
     private static void DoGenes(Map map)
     {
