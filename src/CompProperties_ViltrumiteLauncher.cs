@@ -11,7 +11,7 @@ namespace Viltrumites
 		
 		public CompProperties_ViltrumiteLauncher()
 		{
-			this.compClass = typeof(HediffCompProperties);
+			this.compClass = typeof(HediffComp);
 		}
 	}
 }

@@ -51,6 +51,10 @@ namespace Verse
         public Type compClass;
     }
 
+    public class HediffComp
+    {
+    }
+
     public class HediffDef : Def
     {
         public Type hediffClass = typeof(Hediff);
