@@ -146,7 +146,7 @@ namespace Viltrumites
                 return;
             }
 
-            // Order matters: a dead pawn is despawned, so checking death after the Spawned test
+            // Order matters: a dead pawn is despawned, so checking death after the map test
             // would report a killed warrior as escaped. Each branch sets resolved before ending,
             // so later ticks stop here.
             if (tracker.trackedPawn.Dead)
@@ -166,9 +166,10 @@ namespace Viltrumites
                 return;
             }
 
-            // A despawned pawn, or one now on a different map than trackedMap, counts as escaped;
-            // this still ends with Success, only with the escaped description.
-            if (!tracker.trackedPawn.Spawned || tracker.trackedPawn.Map != tracker.trackedMap)
+            // A pawn no longer held on trackedMap, spawned or carried, counts as escaped; one
+            // carried on that map, as to a prison bed, does not. This still ends with Success,
+            // only with the escaped description.
+            if (tracker.trackedPawn.MapHeld != tracker.trackedMap)
             {
                 tracker.resolved = true;
                 ViltrumiteConquestQuestUtility.SetQuestDescription(__instance, tracker.escapedDescription);

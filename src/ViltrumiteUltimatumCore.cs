@@ -604,7 +604,7 @@ namespace Viltrumites
     public static class UltimatumQuestTickPatch
     {
         /// <summary>
-        /// Same ordered checks as the conquest tick patch, death before the Spawned test. All three
+        /// Same ordered checks as the conquest tick patch, death before the map test. All three
         /// outcomes end with Success, and only the description differs.
         /// </summary>
         public static void Postfix(Quest __instance)
@@ -636,9 +636,9 @@ namespace Viltrumites
                 return;
             }
 
-            // A pawn leaving by the map edge or carried off is despawned and lands here with the
-            // escaped description.
-            if (!tracker.trackedPawn.Spawned || tracker.trackedPawn.Map != tracker.trackedMap)
+            // A pawn leaving by the map edge or carried off it is no longer held on trackedMap
+            // and lands here with the escaped description.
+            if (tracker.trackedPawn.MapHeld != tracker.trackedMap)
             {
                 tracker.resolved = true;
                 ViltrumiteUltimatumQuestUtility.SetQuestDescription(__instance, tracker.escapedDescription);

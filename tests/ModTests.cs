@@ -216,6 +216,11 @@ public class ModTests
         Assert.DoesNotContain(map.mapPawns.AllPawnsSpawned, p => p.kindDef.defName == "ConquestPawn");
         Find.TickManager.DoTicks(20);
         Pawn conquest = map.mapPawns.AllPawnsSpawned.Single(p => p.kindDef.defName == "ConquestPawn");
+        // Carried on the map, as to a prison bed, the champion has not escaped.
+        conquest.DeSpawn();
+        Host.Spawn("Colonist", map).inventory.innerContainer.TryAdd(conquest);
+        Find.TickManager.DoTicks(1);
+        Assert.False(quest.Historical);
         conquest.Kill(null);
         Find.TickManager.DoTicks(1);
         Assert.Equal(QuestState.EndedSuccess, quest.State);

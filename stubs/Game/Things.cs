@@ -73,7 +73,7 @@ namespace Verse
         public virtual string LabelShortCap => LabelShort.CapitalizeFirst();
         public virtual Graphic Graphic => new Graphic { owner = this };
 
-        public Thing ParentThing => holdingOwner?.Owner as Thing;
+        public Thing ParentThing => holdingOwner?.Owner as Thing ?? (holdingOwner?.Owner as Pawn_InventoryTracker)?.pawn;
         public Map MapHeld => Spawned ? Map : ParentThing?.MapHeld;
         public IntVec3 PositionHeld => Spawned ? Position : ParentThing?.PositionHeld ?? IntVec3.Invalid;
 
