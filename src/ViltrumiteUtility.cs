@@ -203,7 +203,8 @@ namespace Viltrumites
 
         /// <summary>
         /// Flight hediffs of the wrong tier are removed first. The required one is added only when
-        /// a flight gene is active, no disruption is present and equilibrium is held.
+        /// a flight gene is active, no disruption is present and equilibrium is held, and removed
+        /// otherwise.
         /// </summary>
         private static void RefreshFlight(Pawn pawn)
         {
@@ -214,7 +215,7 @@ namespace Viltrumites
 
             if (!shouldHaveFlight)
             {
-                RemoveUnexpectedFlightHediffs(pawn);
+                RemoveFlightHediffIfWrong(pawn, requiredFlight, null);
                 return;
             }
 

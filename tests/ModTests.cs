@@ -135,6 +135,8 @@ public class ModTests
     {
         Pawn pawn = Host.Spawn("EliteViltrumitePawn", Host.NewGame());
         pawn.TakeDamage(new DamageInfo(DamageDefOf.EMP, 10f));
+        ViltrumiteUtility.RefreshViltrumiteAbilities(pawn);
+        Assert.Null(pawn.health.hediffSet.GetFirstHediffOfDef(Definitions.V_FlightElite));
         Find.TickManager.DoTicks(250);
         Assert.NotNull(pawn.health.hediffSet.GetFirstHediffOfDef(Definitions.V_InnerEarDisruptedElite));
         Assert.Null(pawn.health.hediffSet.GetFirstHediffOfDef(Definitions.V_FlightElite));
