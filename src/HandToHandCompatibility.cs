@@ -429,7 +429,7 @@ namespace Viltrumites
                     continue;
                 }
 
-                List<Thing> things = GridsUtility.GetThingList(cell, pawn.Map);
+                List<Thing> things = new List<Thing>(GridsUtility.GetThingList(cell, pawn.Map));
                 for (int i = 0; i < things.Count; i++)
                 {
                     Pawn nearbyPawn = things[i] as Pawn;

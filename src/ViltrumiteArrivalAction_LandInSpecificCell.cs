@@ -45,8 +45,12 @@ public class ViltrumiteArrivalAction_LandInSpecificCell : TransportersArrivalAct
         TransportersArrivalActionUtility.RemovePawnsFromWorldPawns(dropPods);
         for (int i = 0; i < dropPods.Count; i++)
         {
-            // Each transporter gets its own unfogged spot near the given cell.
-            DropCellFinder.TryFindDropSpotNear(near, map, out var spot, allowFogged: false, true);
+            // Each transporter gets its own unfogged spot near the given cell, or the cell itself
+            // when none is found.
+            if (!DropCellFinder.TryFindDropSpotNear(near, map, out var spot, allowFogged: false, true))
+            {
+                spot = near;
+            }
             MakePawnDropAt(spot, map, dropPods[i]);
         }
     }

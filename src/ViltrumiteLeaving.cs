@@ -127,7 +127,7 @@ public class ViltrumiteLeaving : FlyShipLeaving
         {
             if (tmpActiveDropPods[i] is FlyShipLeaving flyShipLeaving && flyShipLeaving.groupID == groupID)
             {
-                Traverse.Create(this).Field("alreadyLeft").SetValue(true);
+                Traverse.Create(flyShipLeaving).Field("alreadyLeft").SetValue(true);
                 travelingViltrumite.AddTransporter(flyShipLeaving.Contents, true);
                 flyShipLeaving.Contents = null;
                 flyShipLeaving.Destroy(DestroyMode.Vanish);
