@@ -492,17 +492,17 @@ namespace Viltrumites
         /// </summary>
         private static int GetHandChopDamagePercent()
         {
-            return Mod.Settings == null ? 100 : Mod.Settings.HandChopDamagePercent;
+            return Mod.Settings == null ? ViltrumitesSettings.DefaultHandToHandDamagePercent : Mod.Settings.HandChopDamagePercent;
         }
 
         private static int GetGroundStrikeDamagePercent()
         {
-            return Mod.Settings == null ? 100 : Mod.Settings.GroundStrikeDamagePercent;
+            return Mod.Settings == null ? ViltrumitesSettings.DefaultHandToHandDamagePercent : Mod.Settings.GroundStrikeDamagePercent;
         }
 
         private static int GetEarStrikeDamagePercent()
         {
-            return Mod.Settings == null ? 100 : Mod.Settings.EarStrikeDamagePercent;
+            return Mod.Settings == null ? ViltrumitesSettings.DefaultHandToHandDamagePercent : Mod.Settings.EarStrikeDamagePercent;
         }
 
         /// <summary>

@@ -127,11 +127,11 @@ public class Mod : Verse.Mod
 
         var oldStrength = strengthPercent;
         listing.Label("Viltrumites.Settings.StrengthPercentLabel".Translate(strengthPercent));
-        strengthPercent = Mathf.RoundToInt(listing.Slider(strengthPercent, 0f, ViltrumitesSettings.MaxCombatPercent));
+        strengthPercent = Mathf.RoundToInt(listing.Slider(strengthPercent, ViltrumitesSettings.MinCombatPercent, ViltrumitesSettings.MaxCombatPercent));
 
         var oldResistance = resistancePercent;
         listing.Label("Viltrumites.Settings.ResistancePercentLabel".Translate(resistancePercent));
-        resistancePercent = Mathf.RoundToInt(listing.Slider(resistancePercent, 0f, ViltrumitesSettings.MaxCombatPercent));
+        resistancePercent = Mathf.RoundToInt(listing.Slider(resistancePercent, ViltrumitesSettings.MinCombatPercent, ViltrumitesSettings.MaxCombatPercent));
 
         if (oldStrength != strengthPercent || oldResistance != resistancePercent)
         {

@@ -31,7 +31,7 @@ public static class ViltrumiteCaravanFlightUtility
     /// <summary>
     /// Falls back to 60 ticks per tile when the mod settings are not loaded.
     /// </summary>
-    public static int FlyingCaravanTicksPerTile => Mod.Settings != null ? Mod.Settings.WorldFlightTicksPerTile : 60;
+    public static int FlyingCaravanTicksPerTile => Mod.Settings != null ? Mod.Settings.WorldFlightTicksPerTile : ViltrumitesSettings.DefaultWorldFlightTicksPerTile;
 
     /// <summary>
     /// A null or empty caravan cannot fly, and a single pawn that cannot fly grounds the whole

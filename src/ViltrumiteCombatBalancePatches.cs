@@ -33,7 +33,7 @@ namespace Viltrumites
             /// <summary>
             /// Neutral tier, used for a pawn with no gene tracker.
             /// </summary>
-            public static readonly CombatPercents Default = new CombatPercents(100, 100);
+            public static readonly CombatPercents Default = new CombatPercents(ViltrumitesSettings.DefaultCombatPercent, ViltrumitesSettings.DefaultCombatPercent);
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace Viltrumites
             QuestPart_ViltrumiteConquestCountdown countdown = new QuestPart_ViltrumiteConquestCountdown();
             // arrivalTick is absolute game time: 840000 ticks after now, which at 60000 ticks per
             // day is 14 days; the tick patch compares TicksGame against it.
-            countdown.arrivalTick = Find.TickManager.TicksGame + 840000;
+            countdown.arrivalTick = Find.TickManager.TicksGame + ViltrumiteConquestQuestUtility.ArrivalTicks;
             quest.AddPart(countdown);
 
             ViltrumiteConquestQuestUtility.ShowWarningLetter(quest, map, viltrumites, false, true);
