@@ -48,15 +48,13 @@ public class TravelingViltrumite : TravellingTransporters
     {
         float averageTileSize = Find.WorldGrid.AverageTileSize;
         Vector3 drawPos = DrawPos;
-        float num = 0.7f * averageTileSize;
-        float d = drawTest;
+        float size = 0.7f * averageTileSize;
         Material material = Material;
         Vector3 normalized = drawPos.normalized;
-        Vector3 up = normalized;
-        Quaternion q = Quaternion.LookRotation(Vector3.up, up);
-        Vector3 s = new Vector3(num, 1f, num);
+        Quaternion rotation = Quaternion.LookRotation(Vector3.up, normalized);
+        Vector3 scale = new Vector3(size, 1f, size);
         Matrix4x4 matrix = default(Matrix4x4);
-        matrix.SetTRS(drawPos + normalized * d, q, s);
+        matrix.SetTRS(drawPos + normalized * drawTest, rotation, scale);
         int worldLayer = WorldCameraManager.WorldLayer;
 
         Graphics.DrawMesh(MeshPool.plane10, matrix, material, worldLayer);

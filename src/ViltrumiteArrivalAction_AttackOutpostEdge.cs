@@ -49,7 +49,7 @@ public class ViltrumiteArrivalAction_AttackOutpostEdge : TransportersArrivalActi
         // tile.
         Map map = outpost != null && outpost.HasMap ? outpost.Map : GetOrGenerateMapUtility.GetOrGenerateMap(tile);
         TransportersArrivalActionUtility.RemovePawnsFromWorldPawns(transporters);
-        Thing thing = null;
+        Thing firstSpawned = null;
         for (int i = 0; i < transporters.Count; i++)
         {
             ActiveTransporterInfo activeTransporterInfo = transporters[i];
@@ -60,23 +60,23 @@ public class ViltrumiteArrivalAction_AttackOutpostEdge : TransportersArrivalActi
                 Thing item = activeTransporterInfo.innerContainer[0];
                 IntVec3 cell = FindEdgeCell(map);
                 activeTransporterInfo.innerContainer.Remove(item);
-                Thing thing2 = GenSpawn.Spawn(item, cell, map);
-                if (thing == null)
+                Thing spawned = GenSpawn.Spawn(item, cell, map);
+                if (firstSpawned == null)
                 {
-                    thing = thing2;
+                    firstSpawned = spawned;
                 }
 
                 // Player pawns that have a drafter arrive drafted.
-                if (thing2 is Pawn pawn && pawn.Faction == Faction.OfPlayer && pawn.drafter != null)
+                if (spawned is Pawn pawn && pawn.Faction == Faction.OfPlayer && pawn.drafter != null)
                 {
                     pawn.drafter.Drafted = true;
                 }
             }
         }
 
-        if (thing != null)
+        if (firstSpawned != null)
         {
-            CameraJumper.TryJumpAndSelect(thing);
+            CameraJumper.TryJumpAndSelect(firstSpawned);
         }
     }
 

@@ -57,21 +57,21 @@ public class ViltrumiteArrivalAction_LandInSpecificCell : TransportersArrivalAct
 
     public void MakePawnDropAt(IntVec3 c, Map map, ActiveTransporterInfo info)
     {
-        ActiveDropViltrumite thing = (ActiveDropViltrumite)ThingMaker.MakeThing(Definitions.V_ActiveDropViltrumite);
-        thing.pawn = pawn;
-        thing.Contents = info;
-        ViltrumiteIncoming viltrumiteIncoming = SkyfallerMaker.SpawnSkyfaller(Definitions.V_ViltrumiteIncoming, thing, c, map) as ViltrumiteIncoming;
+        ActiveDropViltrumite dropPod = (ActiveDropViltrumite)ThingMaker.MakeThing(Definitions.V_ActiveDropViltrumite);
+        dropPod.pawn = pawn;
+        dropPod.Contents = info;
+        ViltrumiteIncoming viltrumiteIncoming = SkyfallerMaker.SpawnSkyfaller(Definitions.V_ViltrumiteIncoming, dropPod, c, map) as ViltrumiteIncoming;
         // The skyfaller draws the first thing in the contents, cast to a pawn, while the pawn
         // stored on this action goes to the inner pod.
-        viltrumiteIncoming.pawn = thing.Contents.innerContainer.First() as Pawn;
+        viltrumiteIncoming.pawn = dropPod.Contents.innerContainer.First() as Pawn;
         // Pawns in the contents that are still world pawns are taken out of the world pawn list
         // and given their initial psyfocus level.
-        foreach (Thing item in thing.Contents.innerContainer)
+        foreach (Thing item in dropPod.Contents.innerContainer)
         {
-            if (item is Pawn pawn && pawn.IsWorldPawn())
+            if (item is Pawn passenger && passenger.IsWorldPawn())
             {
-                Find.WorldPawns.RemovePawn(pawn);
-                pawn.psychicEntropy?.SetInitialPsyfocusLevel();
+                Find.WorldPawns.RemovePawn(passenger);
+                passenger.psychicEntropy?.SetInitialPsyfocusLevel();
             }
         }
     }

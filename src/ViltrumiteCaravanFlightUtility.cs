@@ -13,7 +13,6 @@ using RimWorld.Planet;
 using Verse;
 using Verse.AI;
 using Verse.AI.Group;
-using Viltrumites;
 using HarmonyLib;
 using UnityEngine;
 using System.Reflection;
@@ -89,8 +88,8 @@ public static class ViltrumiteCaravanFlightUtility
 
         // Step budget is the start's traversal distance plus 100; for example, a distance of 12
         // allows 112 steps.
-        int dist = Find.WorldGrid.TraversalDistanceBetween(startTile, destTile, true, 100000) + 100;
-        for (int guard = 0; guard < dist; guard++)
+        int maxSteps = Find.WorldGrid.TraversalDistanceBetween(startTile, destTile, true, 100000) + 100;
+        for (int step = 0; step < maxSteps; step++)
         {
             if (current == destTile)
             {
@@ -98,21 +97,21 @@ public static class ViltrumiteCaravanFlightUtility
             }
 
             PlanetTile next = PlanetTile.Invalid;
-            int bestHD = int.MaxValue;
-            int neighbors = Find.WorldGrid.GetTileNeighborCount(current);
-            for (int i = 0; i < neighbors; i++)
+            int bestDistance = int.MaxValue;
+            int neighborCount = Find.WorldGrid.GetTileNeighborCount(current);
+            for (int i = 0; i < neighborCount; i++)
             {
-                PlanetTile n = Find.WorldGrid.GetTileNeighbor(current, i);
-                if (!n.Valid || result.Contains(n))
+                PlanetTile neighbor = Find.WorldGrid.GetTileNeighbor(current, i);
+                if (!neighbor.Valid || result.Contains(neighbor))
                 {
                     continue;
                 }
 
-                int hd = Find.WorldGrid.TraversalDistanceBetween(n, destTile, true, 100000);
-                if (hd < bestHD)
+                int distance = Find.WorldGrid.TraversalDistanceBetween(neighbor, destTile, true, 100000);
+                if (distance < bestDistance)
                 {
-                    bestHD = hd;
-                    next = n;
+                    bestDistance = distance;
+                    next = neighbor;
                 }
             }
 
@@ -138,8 +137,7 @@ public static class ViltrumiteCaravanFlightUtility
             path.AddNodeAtStart(result[i]);
         }
 
-        path.SetupFound((float)(result.Count * ViltrumiteCaravanFlightUtility.FlyingCaravanTicksPerTile),
-            startTile.Layer);
+        path.SetupFound(result.Count * FlyingCaravanTicksPerTile, startTile.Layer);
         return true;
     }
 }

@@ -79,14 +79,13 @@ namespace Viltrumites
                 return;
             }
 
-            PawnGenerationContext context = PawnGenerationContext.NonPlayer;
             // The request fixes gender, ideology (the faction's primary one when present),
             // xenotype, adult stage and both ages. forceGenerateNewPawn keeps the generator from
             // reusing an existing world pawn.
             PawnGenerationRequest request = new PawnGenerationRequest(
                 pawnKindDef,
                 faction,
-                context,
+                PawnGenerationContext.NonPlayer,
                 map.Tile,
                 forceGenerateNewPawn: true,
                 fixedBiologicalAge: 2499f,

@@ -21,13 +21,13 @@ public class ViltrumiteIncoming : DropPodIncoming
     /// </summary>
     protected override void DrawAt(Vector3 drawLoc, bool flip = false)
     {
-        float num = 0f;
+        float rotation = 0f;
         if (def.skyfaller.rotateGraphicTowardsDirection)
-            num = angle;
+            rotation = angle;
         if (def.skyfaller.angleCurve != null)
             angle = def.skyfaller.angleCurve.Evaluate(base.TimeInAnimation);
         if (def.skyfaller.rotationCurve != null)
-            num += def.skyfaller.rotationCurve.Evaluate(base.TimeInAnimation);
+            rotation += def.skyfaller.rotationCurve.Evaluate(base.TimeInAnimation);
         if (def.skyfaller.xPositionCurve != null)
             drawLoc.x += def.skyfaller.xPositionCurve.Evaluate(base.TimeInAnimation);
         if (def.skyfaller.zPositionCurve != null)

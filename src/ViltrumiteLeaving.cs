@@ -45,13 +45,13 @@ public class ViltrumiteLeaving : FlyShipLeaving
     /// </summary>
     protected override void DrawAt(Vector3 drawLoc, bool flip = false)
     {
-        float num = 0f;
+        float rotation = 0f;
         if (def.skyfaller.rotateGraphicTowardsDirection)
-            num = angle;
+            rotation = angle;
         if (def.skyfaller.angleCurve != null)
             angle = def.skyfaller.angleCurve.Evaluate(base.TimeInAnimation);
         if (def.skyfaller.rotationCurve != null)
-            num += def.skyfaller.rotationCurve.Evaluate(base.TimeInAnimation);
+            rotation += def.skyfaller.rotationCurve.Evaluate(base.TimeInAnimation);
         if (def.skyfaller.xPositionCurve != null)
             drawLoc.x += def.skyfaller.xPositionCurve.Evaluate(base.TimeInAnimation);
         if (def.skyfaller.zPositionCurve != null)
@@ -73,9 +73,9 @@ public class ViltrumiteLeaving : FlyShipLeaving
             {
                 foreach (Thing item in Contents.innerContainer)
                 {
-                    if (item is Pawn pawn)
+                    if (item is Pawn passenger)
                     {
-                        pawn.ExitMap(allowedToJoinOrCreateCaravan: false, Rot4.Invalid);
+                        passenger.ExitMap(allowedToJoinOrCreateCaravan: false, Rot4.Invalid);
                     }
                 }
 

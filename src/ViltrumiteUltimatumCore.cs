@@ -146,7 +146,7 @@ namespace Viltrumites
                 return;
             }
 
-            ChoiceLetter_ViltrumiteUltimatum existing = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_ViltrumiteUltimatum>().FirstOrDefault<ChoiceLetter_ViltrumiteUltimatum>(l => !l.resolved && l.quest == quest);
+            ChoiceLetter_ViltrumiteUltimatum existing = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_ViltrumiteUltimatum>().FirstOrDefault(l => !l.resolved && l.quest == quest);
             if (existing != null)
             {
                 if (openImmediately)
